@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
 using Org.Mentalis.Security;
-using Org.Mentalis.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 

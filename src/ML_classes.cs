@@ -236,6 +236,36 @@ namespace VELDEMEX
         }
     }
 
+    /// 
+    /// SYNOPSIS:			Communication class used to connect the client to the Sophis.
+    /// 
+    /// DESCRIPTION:		The Sophis checks incoming mail on the same central service as the
+    /// Archivus, found and dialled the same way.
+    /// 
+    public class Sophis : Archivus
+    {
+        protected string strBlackListed = "";
+        protected string strWhitelisted = "";
+
+        public string SophisIP1
+        {
+            get { return ArchivusIP1; }
+            set { ArchivusIP1 = value; }
+        }
+
+        public string BlackListed
+        {
+            get { return strBlackListed; }
+            set { strBlackListed = value; }
+        }
+
+        public string Whitelisted
+        {
+            get { return strWhitelisted; }
+            set { strWhitelisted = value; }
+        }
+    }
+
     public class BodyFilter
     {
 

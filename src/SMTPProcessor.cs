@@ -376,7 +376,7 @@ namespace VELDEMEX
 									iExpire = Globals.CheckExpired(m.MLKey, mailFrom);
 									if(bSocket == false)
 									{
-										socket = new SMTPSocket(m.SMTPServer, m.SMTPPort);
+										socket = new SMTPSocket(m.SMTPServer, m.SMTPPort, m.SMTPSSL);
 										bSocket = true;
 									}
 									string smtpbody = "";
@@ -468,7 +468,8 @@ namespace VELDEMEX
 				frmk.Email = mailFrom;
 				frmk.Key = iExpire;
 				frmk.From = 1;
-				frmk.Show();
+				// This thread has no message loop of its own, so the form runs a modal one.
+				frmk.ShowDialog();
 			}
 			GC.Collect(0);
 			GC.WaitForPendingFinalizers();
