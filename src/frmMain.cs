@@ -1653,6 +1653,7 @@ namespace VELDEMEX
 			this.chkAutoSubmit.TabIndex = 10;
 			this.chkAutoSubmit.Text = "Message Report *";
 			this.chkAutoSubmit.Visible = false;
+			this.chkAutoSubmit.CheckedChanged += new System.EventHandler(this.chkLogging_CheckedChanged);
 			// 
 			// label24
 			// 
@@ -1825,7 +1826,7 @@ namespace VELDEMEX
 			RegistryKey sk = Registry.LocalMachine;
 			if (sk.OpenSubKey("SOFTWARE\\QuaveRo") == null)
 			{
-				string strPath = Application.ExecutablePath.Substring(0, Application.ExecutablePath.IndexOf("\\QuaveRo.exe"));
+				string strPath = Path.GetDirectoryName(Application.ExecutablePath);
 				sk.CreateSubKey("SOFTWARE\\QuaveRo");
 				sk.CreateSubKey("SOFTWARE\\QuaveRo\\Control Center");
 				sk.CreateSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
@@ -1862,6 +1863,8 @@ namespace VELDEMEX
 		}
 		public void LoadAccounts() 
 		{
+			// Only the listeners started below keep listening, one per port.
+			StopListeners();
 			RegistryKey Parent = Registry.LocalMachine;
 			RegistryKey Target = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts");
 			RegistryKey Target2;
@@ -2162,6 +2165,11 @@ namespace VELDEMEX
 						this.chkLogging.Checked = false;
 					}
 				}
+				if (GlobalSettings.GetValue("AutoSubmit") != null) 
+				{
+					Globals.AutoSubmit = GlobalSettings.GetValue("AutoSubmit").ToString() == "on";
+					this.chkAutoSubmit.Checked = Globals.AutoSubmit;
+				}
 				if (Globals.IsConnectedToInternet())
 				{
 					if (GlobalSettings.GetValue("Updates") != null) 
@@ -2219,40 +2227,53 @@ namespace VELDEMEX
 			{
 				notifyIcon1.Visible = false;
 				notifyIcon1.Dispose ();
-				int i;
-				if (this.POPPorts != null && this.POPPorts.Length > 0)
-				{
-					for(i = 0; i < this.POPPorts.Length; i++) 
-					{
-						this.pop3[i].Stop();
-					}
-				}
-				if (this.S_POPPorts != null && this.S_POPPorts.Length > 0)
-				{
-					for(i = 0; i < this.S_POPPorts.Length; i++) 
-					{
-						this.spop3[i].Stop();
-					}
-				}
-				if (this.SMTPPorts != null && this.SMTPPorts.Length > 0)
-				{
-					for(i = 0; i < this.SMTPPorts.Length; i++) 
-					{
-						this.smtp[i].Stop();
-					}
-				}
-				if (this.S_SMTPPorts != null && this.S_SMTPPorts.Length > 0)
-				{
-					for(i = 0; i < this.S_SMTPPorts.Length; i++) 
-					{
-						this.ssmtp[i].Stop();
-					}
-				}
+				StopListeners();
 			}
 			finally
 			{
+				// Application.Exit raises Closing, which would hide the window and cancel the exit.
+				this.Closing -= new System.ComponentModel.CancelEventHandler(this.frmMain_Closing);
 				Application.Exit();
 			}
+		}
+		/// <summary>
+		/// Stops every listener that LoadAccounts started.
+		/// </summary>
+		private void StopListeners()
+		{
+			int i;
+			if (this.POPPorts != null && this.POPPorts.Length > 0)
+			{
+				for(i = 0; i < this.POPPorts.Length; i++) 
+				{
+					this.pop3[i].Stop();
+				}
+			}
+			if (this.S_POPPorts != null && this.S_POPPorts.Length > 0)
+			{
+				for(i = 0; i < this.S_POPPorts.Length; i++) 
+				{
+					this.spop3[i].Stop();
+				}
+			}
+			if (this.SMTPPorts != null && this.SMTPPorts.Length > 0)
+			{
+				for(i = 0; i < this.SMTPPorts.Length; i++) 
+				{
+					this.smtp[i].Stop();
+				}
+			}
+			if (this.S_SMTPPorts != null && this.S_SMTPPorts.Length > 0)
+			{
+				for(i = 0; i < this.S_SMTPPorts.Length; i++) 
+				{
+					this.ssmtp[i].Stop();
+				}
+			}
+			this.POPPorts = null;
+			this.S_POPPorts = null;
+			this.SMTPPorts = null;
+			this.S_SMTPPorts = null;
 		}
 		#endregion
 		#region Form methods
@@ -2616,7 +2637,7 @@ namespace VELDEMEX
 			string strLine = null;
 			try
 			{
-				string filename =  Globals.InstallDir + "\\mllist";
+				string filename =  Globals.InstallDir + "\\mllist.ini";
 				lvList.Items.Clear();
 				if (File.Exists(filename))
 				{
@@ -2657,7 +2678,7 @@ namespace VELDEMEX
 			bool success = false;
 			try
 			{
-				string filename =  Globals.InstallDir + "\\mllist";
+				string filename =  Globals.InstallDir + "\\mllist.ini";
 				if (File.Exists(filename)) 
 				{
 					File.Delete(filename);
