@@ -1,0 +1,232 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Windows.Forms;
+using Xunit;
+
+namespace VELDEMEX.Tests
+{
+	/// <summary>
+	/// A mail client's sessions through the listeners that LoadAccounts starts, relayed to the
+	/// account's own servers on [::1], with the central stand-in answering for the sender.
+	/// </summary>
+	public class ProxyTests
+	{
+		const string BOB = "bob@example.test";
+		const string ALICE = "alice@example.test";
+		const string CAROL = "carol@example.test";
+
+		static string Message(string from, string subject, params string[] headers)
+		{
+			return string.Join("\r\n", headers.Concat(new[] { "From: \"Sender\" <" + from + ">", "To: <" + BOB + ">",
+				"Subject: " + subject, "Date: Mon, 14 Dec 2026 10:00:00 +0000", "", "Hello Bob,", "", "see you." }));
+		}
+
+		/// <summary>
+		/// Signs a message from Alice as SMTPProcessor does once the key check lets it.
+		/// </summary>
+		static MLMail Signed(string subject)
+		{
+			MLMail m = new MLMail();
+			m.EmailAddress = ALICE;
+			Assert.True(m.SetUserVariables(m));
+			m.FromAddress = ALICE;
+			m.FromDomain = "example.test";
+			m.Recips = BOB + ",";
+			m.RecipCount = 1;
+			m.Subject = " " + subject;
+			m.SMTPDate = "Mon, 14 Dec 2026 10:00:00 +0000";
+			string response = new QuaveRo(m).ProcessOutgoingMail();
+			Assert.StartsWith("+OK X-ML1: ", response);
+			return m;
+		}
+
+		[Fact]
+		public void OutgoingMailIsSignedByTheCentralService()
+		{
+			Setup.Installed();
+			Setup.Account(ALICE, 0, 0);
+			MLMail m = Signed("Lunch");
+			Assert.StartsWith("X-ML1: ", m.ML1);
+			Assert.Equal("X-ML2: " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(m.SMTPDate)), m.ML2);
+		}
+
+		static void ReadMail(Func<int, Action> listen, int ssl)
+		{
+			string dir = Setup.Installed();
+			Setup.Global("VerTag", "[Verified]");
+			Setup.Global("SpoofSound", Path.Combine(dir, "alarm.wav"));
+			File.WriteAllText(Path.Combine(dir, "alarm.wav"), "");
+			File.WriteAllText(Path.Combine(dir, "mllist.ini"), CAROL + "\tblack\r\n");
+			Globals.AutoSubmit = true;
+			using (Upstream server = new Upstream(false, ssl == 1))
+			{
+				Setup.Account(BOB, server.Port, 0, ssl);
+				Setup.Account(ALICE, server.Port, 0, ssl);
+				MLMail signed = Signed("Lunch");
+				server.Mailbox.Add(Message(ALICE, "Lunch", signed.ML1, signed.ML2));
+				server.Mailbox.Add(Message(ALICE, "Invoice"));
+				server.Mailbox.Add(Message(CAROL, "Offer"));
+				Action stop = listen(server.Port);
+				try
+				{
+					using (Client client = new Client(server.Port))
+					{
+						Assert.StartsWith("+OK Welcome", client.Read());
+						Assert.StartsWith("+OK", client.Send("USER " + BOB));
+						Assert.StartsWith("+OK", client.Send("PASS secret"));
+
+						client.Write("RETR 1");
+						string authentic = client.ReadToDot();
+						Assert.Contains("Subject: [Verified]", authentic);
+						Assert.Contains("Hello Bob,", authentic);
+
+						client.Write("RETR 2");
+						string spoofed = client.ReadToDot();
+						Assert.Contains("Subject: Spoofed Message Stopped by QuaveRo", spoofed);
+						Assert.DoesNotContain("Hello Bob,", spoofed);
+						Assert.Contains("Hello Bob,", File.ReadAllText(Path.Combine(dir, "spoof", "message[1].quavero.eml")));
+						lock (Setup.Central.Reports)
+							Assert.Contains(Setup.Central.Reports, r => r.StartsWith("[HEADER]") && r.Contains("Invoice"));
+
+						client.Write("RETR 3");
+						string blacklisted = client.ReadToDot();
+						Assert.Contains("Subject: Blacklisted Message Stopped by QuaveRo", blacklisted);
+						Assert.Contains("Hello Bob,", File.ReadAllText(Path.Combine(dir, "blacklisted", "message[1].quavero.eml")));
+
+						Assert.Equal("+OK bye", client.Send("QUIT"));
+					}
+					Assert.Equal(1, Setup.Value(Setup.ACCOUNTS + BOB, "Verified"));
+					Assert.Equal(1, Setup.Value(Setup.ACCOUNTS + BOB, "Spoofed"));
+					Assert.Equal(1, Setup.Value(Setup.ACCOUNTS + BOB, "Blacklisted"));
+				}
+				finally
+				{
+					stop();
+				}
+			}
+		}
+
+		[Fact]
+		public void MailIsReadThroughThePop3Listener()
+		{
+			ReadMail(port =>
+			{
+				POP3Listener listener = new POP3Listener(IPAddress.Any, port);
+				listener.Start();
+				return listener.Stop;
+			}, 0);
+		}
+
+		[Fact]
+		public void MailIsReadThroughTheSslPop3Listener()
+		{
+			ReadMail(port =>
+			{
+				S_POP3Listener listener = new S_POP3Listener(IPAddress.Any, port);
+				listener.Start();
+				return listener.Stop;
+			}, 1);
+		}
+
+		static void SendMail(SMTPListener listener, int port, Upstream server)
+		{
+			listener.Start();
+			try
+			{
+				using (Client client = new Client(port))
+				{
+					Assert.StartsWith("220 Welcome", client.Read());
+					Assert.StartsWith("250 ", client.Send("EHLO client"));
+					Assert.Equal("250 OK", client.Send("MAIL FROM:<" + BOB + ">"));
+					Assert.Equal("250 OK", client.Send("RCPT TO:<" + CAROL + ">"));
+					Assert.StartsWith("354", client.Send("DATA"));
+					foreach (string line in new[] { "From: <" + BOB + ">", "To: <" + CAROL + ">", "Subject: Hi", "", "Hello Carol,", "bye" })
+						client.Write(line);
+					Assert.Equal("250 queued", client.Send("."));
+					Assert.Equal("221 bye", client.Send("QUIT"));
+				}
+				// No valid key can be made, so the message goes out unsigned and frmKey says so.
+				Form key = Setup.Answer("QuaveRo Key");
+				Assert.Contains("sent without QuaveRo authentication", Setup.Field<Label>(key, "lblMessage").Text);
+				string received = server.Received.ToString();
+				Assert.Contains("MAIL FROM:<" + BOB + ">\nRCPT TO:<" + CAROL + ">\nDATA\n", received);
+				Assert.Contains("Subject: Hi\n", received);
+				Assert.Contains("Hello Carol,\nbye\n", received);
+				Assert.DoesNotContain("X-ML1", received);
+				Assert.Equal(1, Setup.Value(Setup.ACCOUNTS + BOB, "Sent"));
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void MailIsSentThroughTheSmtpListener()
+		{
+			Setup.Installed();
+			using (Upstream server = new Upstream(true, false))
+			{
+				Setup.Account(BOB, 0, server.Port);
+				SendMail(new SMTPListener(IPAddress.Any, server.Port), server.Port, server);
+			}
+		}
+
+		[Fact]
+		public void MailIsSentThroughTheSslSmtpListener()
+		{
+			Setup.Installed();
+			using (Upstream server = new Upstream(true, true))
+			{
+				Setup.Account(BOB, 0, server.Port, 1);
+				SendMail(new S_SMTPListener(IPAddress.Any, server.Port), server.Port, server);
+			}
+		}
+
+		[Fact]
+		public void UnknownAccountIsRefusedOnEachProxy()
+		{
+			Setup.Installed();
+			int port = Setup.FreePort();
+			POP3Listener pop3 = new POP3Listener(IPAddress.Any, port);
+			pop3.Start();
+			using (Client client = new Client(port))
+			{
+				client.Read();
+				client.Write("USER nobody@example.test");
+				Setup.Answer("Missing Account", DialogResult.No);
+				Assert.Equal("-ERR nobody@example.test is not setup in the QuaveRo Control Center", client.Read());
+			}
+			pop3.Stop();
+
+			S_POP3Listener spop3 = new S_POP3Listener(IPAddress.Any, port);
+			spop3.Start();
+			using (Client client = new Client(port))
+			{
+				client.Read();
+				client.Write("USER nobody@example.test");
+				Setup.Answer("Missing Account");
+				Assert.Equal("-ERR nobody@example.test is not setup in the QuaveRo Control Center", client.Read());
+			}
+			spop3.Stop();
+
+			SMTPListener smtp = new SMTPListener(IPAddress.Any, port);
+			smtp.Start();
+			using (Client client = new Client(port))
+			{
+				client.Read();
+				client.Send("HELO client");
+				Assert.Equal("250 OK", client.Send("MAIL FROM:<nobody@example.test>"));
+				Assert.Equal("250 OK", client.Send("RCPT TO:<" + CAROL + ">"));
+				Assert.StartsWith("354", client.Send("DATA"));
+				client.Write("Subject: trojan");
+				client.Write("");
+				Assert.Equal("221 Closing connection. Good bye!", client.Send("."));
+			}
+			Setup.Answer("Missing Account/Trojan Warning", DialogResult.No);
+			smtp.Stop();
+		}
+	}
+}
