@@ -68,7 +68,6 @@ namespace VELDEMEX.Tests
 				using (Client client = new Client(ports[0]))
 				{
 					client.Read();
-					client.Send("QUIT");
 				}
 				TabControl tabs = cc.Get<TabControl>("tabMain");
 				cc.Do(() => tabs.SelectedIndex = 1);
@@ -124,7 +123,6 @@ namespace VELDEMEX.Tests
 				client.Send("PASS secret");
 				client.Write("RETR 1");
 				string message = client.ReadToDot();
-				client.Send("QUIT");
 				return message;
 			}
 		}

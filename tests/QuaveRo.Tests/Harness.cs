@@ -418,8 +418,16 @@ namespace VELDEMEX.Tests
 			return text.ToString();
 		}
 
+		/// <summary>
+		/// Ends the session with QUIT: a proxy whose client just goes away fails on its next write.
+		/// </summary>
 		public void Dispose()
 		{
+			try
+			{
+				Send("QUIT");
+			}
+			catch (IOException) { }
 			tcp.Close();
 		}
 	}

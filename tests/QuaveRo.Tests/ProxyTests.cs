@@ -130,6 +130,42 @@ namespace VELDEMEX.Tests
 			}, 1);
 		}
 
+		[Theory]
+		[InlineData("Tag", "Subject: [Spoofed]  Invoice", false)]
+		[InlineData("Attach", "filename=\"SpoofedMessage.eml\"", false)]
+		[InlineData("Delete", "has deleted the spoofed message", false)]
+		[InlineData("Hold", "has held the spoofed message", true)]
+		public void SpoofedMailIsHandledAsTheAccountsActionSays(string action, string text, bool held)
+		{
+			string dir = Setup.Installed();
+			Setup.Global("SpoofTag", "[Spoofed]");
+			using (Upstream server = new Upstream(false, false))
+			{
+				Setup.Account(BOB, server.Port, 0, 0, action);
+				Setup.Account(ALICE, server.Port, 0);
+				Signed("Lunch");
+				server.Mailbox.Add(Message(ALICE, "Invoice"));
+				POP3Listener listener = new POP3Listener(IPAddress.Any, server.Port);
+				listener.Start();
+				try
+				{
+					using (Client client = new Client(server.Port))
+					{
+						client.Read();
+						client.Send("USER " + BOB);
+						client.Send("PASS secret");
+						client.Write("RETR 1");
+						Assert.Contains(text, client.ReadToDot());
+						Assert.Equal(held, File.Exists(Path.Combine(dir, "spoof", "message[1].quavero.eml")));
+					}
+				}
+				finally
+				{
+					listener.Stop();
+				}
+			}
+		}
+
 		static void SendMail(SMTPListener listener, int port, Upstream server)
 		{
 			listener.Start();
