@@ -70,12 +70,12 @@ namespace VELDEMEX
 			// 
 			this.lblMessage.Location = new System.Drawing.Point(16, 16);
 			this.lblMessage.Name = "lblMessage";
-			this.lblMessage.Size = new System.Drawing.Size(320, 88);
+			this.lblMessage.Size = new System.Drawing.Size(320, 120);
 			this.lblMessage.TabIndex = 0;
 			// 
 			// lnkLostKey
 			// 
-			this.lnkLostKey.Location = new System.Drawing.Point(16, 112);
+			this.lnkLostKey.Location = new System.Drawing.Point(16, 144);
 			this.lnkLostKey.Name = "lnkLostKey";
 			this.lnkLostKey.Size = new System.Drawing.Size(160, 23);
 			this.lnkLostKey.TabIndex = 1;
@@ -85,7 +85,7 @@ namespace VELDEMEX
 			// 
 			// btnOK
 			// 
-			this.btnOK.Location = new System.Drawing.Point(264, 112);
+			this.btnOK.Location = new System.Drawing.Point(264, 144);
 			this.btnOK.Name = "btnOK";
 			this.btnOK.TabIndex = 2;
 			this.btnOK.Text = "OK";
@@ -94,7 +94,7 @@ namespace VELDEMEX
 			// frmKey
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
-			this.ClientSize = new System.Drawing.Size(352, 148);
+			this.ClientSize = new System.Drawing.Size(352, 180);
 			this.Controls.Add(this.btnOK);
 			this.Controls.Add(this.lnkLostKey);
 			this.Controls.Add(this.lblMessage);
