@@ -2758,21 +2758,6 @@ namespace VELDEMEX
 			Parent.Close();
 			
 			LoadKeyDetails(txtMLKey.Text.Trim(), txtEmail.Text.Trim());
-			int i;
-			if (this.POPPorts != null && this.POPPorts.Length > 0)
-			{
-				for(i = 0; i < this.POPPorts.Length; i++) 
-				{
-					this.pop3[i].Stop();
-				}
-			}
-			if (this.SMTPPorts != null && this.SMTPPorts.Length > 0)
-			{
-				for(i = 0; i < this.SMTPPorts.Length; i++) 
-				{
-					this.smtp[i].Stop();
-				}
-			}
 			LoadAccounts();
 			lblValidate.Text = "Account Saved";
 		}
