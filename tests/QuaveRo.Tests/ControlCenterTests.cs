@@ -158,7 +158,7 @@ namespace VELDEMEX.Tests
 			Setup.Installed();
 			using (ControlCenter cc = new ControlCenter())
 			{
-				cc.Do(() => cc.Form.GetType().GetMethod("notifyIcon1_DoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cc.Form, new object[] { null, EventArgs.Empty }));
+				cc.Call("notifyIcon1_DoubleClick");
 				cc.Do(() => cc.Form.Close());
 				Form message = Setup.Window("QuaveRo");
 				Assert.False(cc.Form.Visible);
