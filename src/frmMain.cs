@@ -1870,7 +1870,6 @@ namespace VELDEMEX
 			RegistryKey Target2;
 			int subkeycount = Target.SubKeyCount;
 			int len;
-			int x = 0;
 			bool HasAccounts;
 			lvUsers.Items.Clear();
 			string csvSSLPOP3Port = "";
@@ -1884,8 +1883,7 @@ namespace VELDEMEX
 				string[] subkeys = Target.GetSubKeyNames();
 				foreach(string keyname in subkeys ) 
 				{
-					lvUsers.Items.Add(keyname.ToString());
-					lvUsers.Items[x].Tag = keyname.ToString();
+					lvUsers.Items.Add(keyname.ToString()).Tag = keyname.ToString();
 					Target2 = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\" + keyname);
 					if (Target2 != null) 
 					{
@@ -1919,7 +1917,6 @@ namespace VELDEMEX
 						}
 						Target2.Close();
 					}
-					x = x + 1;
 				}
 				HasAccounts = true;
 			} 
@@ -2328,17 +2325,21 @@ namespace VELDEMEX
 			panAccounts.Visible = false;
 			RegistryKey Parent = Registry.LocalMachine;
 			RegistryKey Target = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\" + email);
+			if (Target.GetValue("Email") != null) 
+			{
+				this.txtEmail.Text = Target.GetValue("Email").ToString();
+			}
 			if (Target.GetValue("SMTP") != null) 
 			{
 				this.txtSMTP.Text = Target.GetValue("SMTP").ToString();
 			}
-			if (Target.GetValue("SMTPPort") != null) 
-			{
-				this.txtSMTPPort.Text = Target.GetValue("SMTPPort").ToString();
-			}
 			if (Target.GetValue("SMTPSSL") != null) 
 			{
 				this.chkSMTPSSL.Checked = Convert.ToBoolean(Target.GetValue("SMTPSSL"));
+			}
+			if (Target.GetValue("SMTPPort") != null) 
+			{
+				this.txtSMTPPort.Text = Target.GetValue("SMTPPort").ToString();
 			}
 			if (Target.GetValue("POP3") != null) 
 			{
@@ -2355,10 +2356,6 @@ namespace VELDEMEX
 			if (Target.GetValue("Password") != null) 
 			{
 				this.txtPassword.Text = Globals.DecryptPassword(Target.GetValue("Password").ToString());
-			}
-			if (Target.GetValue("Email") != null) 
-			{
-				this.txtEmail.Text = Target.GetValue("Email").ToString();
 			}
 			if (Target.GetValue("UserName") != null) 
 			{

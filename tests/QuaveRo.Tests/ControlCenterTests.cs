@@ -281,21 +281,32 @@ namespace VELDEMEX.Tests
 		}
 
 		[Fact]
-		public void EditingAnAccountShowsItsSettingsAndWhyItsKeyIsRefused()
+		public void EditingEachAccountShowsItsOwnSettingsAndWhyItsKeyIsRefused()
 		{
 			Setup.Installed();
-			int port = Setup.FreePort();
-			Setup.Account(BOB, port, Setup.FreePort());
+			// Mono gives the accounts in directory order, not in the sorted order lvUsers shows them in.
+			string[] accounts = { BOB, "carl@example.test", "dave@example.test", "erin@example.test" };
+			for (int i = 0; i < accounts.Length; i++)
+				Setup.Account(accounts[i], Setup.FreePort(), Setup.FreePort(), i % 2);
 			using (ControlCenter cc = new ControlCenter())
 			{
 				ListView users = cc.Get<ListView>("lvUsers");
-				cc.Do(() => { users.Items[0].Selected = true; users.FocusedItem = users.Items[0]; });
-				cc.Call("btnChangeAccount_Click");
-				Assert.Equal(BOB, cc.Get<TextBox>("txtEmail").Text);
-				Assert.Equal(port.ToString(), cc.Get<TextBox>("txtPOP3Port").Text);
-				Assert.Equal("secret", cc.Get<TextBox>("txtPassword").Text);
-				Form key = Setup.Answer("QuaveRo Key");
-				Assert.Contains("Please enter a valid QuaveRo key for " + BOB, Setup.Field<Label>(key, "lblMessage").Text);
+				for (int i = 0; i < accounts.Length; i++)
+				{
+					ListViewItem item = users.Items[i];
+					string account = Setup.ACCOUNTS + item.Text;
+					cc.Do(() => { item.Selected = true; users.FocusedItem = item; });
+					cc.Call("btnChangeAccount_Click");
+					Assert.Equal(item.Text, cc.Get<TextBox>("txtEmail").Text);
+					Assert.Equal("::1", cc.Get<TextBox>("txtPOP3").Text);
+					Assert.Equal("::1", cc.Get<TextBox>("txtSMTP").Text);
+					Assert.Equal(Setup.Value(account, "POP3Port"), cc.Get<TextBox>("txtPOP3Port").Text);
+					Assert.Equal(Setup.Value(account, "SMTPPort"), cc.Get<TextBox>("txtSMTPPort").Text);
+					Assert.Equal(Setup.Value(account, "SMTPSSL"), cc.Get<CheckBox>("chkSMTPSSL").Checked ? 1 : 0);
+					Assert.Equal("secret", cc.Get<TextBox>("txtPassword").Text);
+					Form key = Setup.Answer("QuaveRo Key");
+					Assert.Contains("Please enter a valid QuaveRo key for " + item.Text, Setup.Field<Label>(key, "lblMessage").Text);
+				}
 			}
 		}
 
