@@ -775,7 +775,7 @@ namespace VELDEMEX
 												sW.Close();
 												fS.Close();
 											}
-											else
+											else if (!(_result.StartsWith("+OK 340") && _mailData.SpoofAction == "Delete") && !(_mailData.BlacklistedAction == "Delete" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 365"))))
 											{
 												_outputToClient.WriteLine(_serverResponse);
 											}

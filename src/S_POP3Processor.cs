@@ -831,7 +831,7 @@ namespace VELDEMEX
 												sw2.Close();
 												fs.Close();
 											}
-											else 
+											else if(!(strResponse.StartsWith("+OK 340") && mlmail.SpoofAction=="Delete") && !((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Delete"))
 											{	
 												sw.WriteLine(response);
 											}

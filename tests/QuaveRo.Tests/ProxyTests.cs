@@ -52,7 +52,23 @@ namespace VELDEMEX.Tests
 			Assert.Equal("X-ML2: " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(m.SMTPDate)), m.ML2);
 		}
 
-		static void ReadMail(Func<int, Action> listen, int ssl)
+		/// <summary>
+		/// Starts the listener that LoadAccounts starts for a POP3 port with or without SSL.
+		/// </summary>
+		static Action Listen(int port, int ssl)
+		{
+			if (ssl == 1)
+			{
+				S_POP3Listener secure = new S_POP3Listener(IPAddress.Any, port);
+				secure.Start();
+				return secure.Stop;
+			}
+			POP3Listener listener = new POP3Listener(IPAddress.Any, port);
+			listener.Start();
+			return listener.Stop;
+		}
+
+		static void ReadMail(int ssl)
 		{
 			string dir = Setup.Installed();
 			Setup.Global("VerTag", "[Verified]");
@@ -68,7 +84,7 @@ namespace VELDEMEX.Tests
 				server.Mailbox.Add(Message(ALICE, "Lunch", signed.ML1, signed.ML2));
 				server.Mailbox.Add(Message(ALICE, "Invoice"));
 				server.Mailbox.Add(Message(CAROL, "Offer"));
-				Action stop = listen(server.Port);
+				Action stop = Listen(server.Port, ssl);
 				try
 				{
 					using (Client client = new Client(server.Port))
@@ -111,42 +127,35 @@ namespace VELDEMEX.Tests
 		[Fact]
 		public void MailIsReadThroughThePop3Listener()
 		{
-			ReadMail(port =>
-			{
-				POP3Listener listener = new POP3Listener(IPAddress.Any, port);
-				listener.Start();
-				return listener.Stop;
-			}, 0);
+			ReadMail(0);
 		}
 
 		[Fact]
 		public void MailIsReadThroughTheSslPop3Listener()
 		{
-			ReadMail(port =>
-			{
-				S_POP3Listener listener = new S_POP3Listener(IPAddress.Any, port);
-				listener.Start();
-				return listener.Stop;
-			}, 1);
+			ReadMail(1);
 		}
 
 		[Theory]
-		[InlineData("Tag", "Subject: [Spoofed]  Invoice", false)]
-		[InlineData("Attach", "filename=\"SpoofedMessage.eml\"", false)]
-		[InlineData("Delete", "has deleted the spoofed message", false)]
-		[InlineData("Hold", "has held the spoofed message", true)]
-		public void SpoofedMailIsHandledAsTheAccountsActionSays(string action, string text, bool held)
+		[InlineData("Tag", "Subject: [Spoofed]  Invoice", false, true, 0)]
+		[InlineData("Attach", "filename=\"SpoofedMessage.eml\"", false, true, 0)]
+		[InlineData("Delete", "has deleted the spoofed message", false, false, 0)]
+		[InlineData("Delete", "has deleted the spoofed message", false, false, 1)]
+		[InlineData("Hold", "has held the spoofed message", true, false, 0)]
+		public void SpoofedAndBlacklistedMailIsHandledAsTheAccountsActionSays(string action, string text, bool held, bool delivered, int ssl)
 		{
 			string dir = Setup.Installed();
 			Setup.Global("SpoofTag", "[Spoofed]");
-			using (Upstream server = new Upstream(false, false))
+			Setup.Global("BlkTag", "[Blacklisted]");
+			File.WriteAllText(Path.Combine(dir, "mllist.ini"), CAROL + "\tblack\r\n");
+			using (Upstream server = new Upstream(false, ssl == 1))
 			{
-				Setup.Account(BOB, server.Port, 0, 0, action);
+				Setup.Account(BOB, server.Port, 0, ssl, action);
 				Setup.Account(ALICE, server.Port, 0);
 				Signed("Lunch");
 				server.Mailbox.Add(Message(ALICE, "Invoice"));
-				POP3Listener listener = new POP3Listener(IPAddress.Any, server.Port);
-				listener.Start();
+				server.Mailbox.Add(Message(CAROL, "Invoice"));
+				Action stop = Listen(server.Port, ssl);
 				try
 				{
 					using (Client client = new Client(server.Port))
@@ -154,14 +163,19 @@ namespace VELDEMEX.Tests
 						client.Read();
 						client.Send("USER " + BOB);
 						client.Send("PASS secret");
-						client.Write("RETR 1");
-						Assert.Contains(text, client.ReadToDot());
-						Assert.Equal(held, File.Exists(Path.Combine(dir, "spoof", "message[1].quavero.eml")));
+						foreach (string kind in new[] { "spoof", "blacklisted" })
+						{
+							client.Write("RETR " + (kind == "spoof" ? 1 : 2));
+							string message = client.ReadToDot();
+							Assert.Contains(kind == "spoof" ? text : text.Replace("Spoofed", "Blacklisted").Replace("spoofed", "blacklisted"), message);
+							Assert.Equal(delivered, message.Contains("Hello Bob,"));
+							Assert.Equal(held, File.Exists(Path.Combine(dir, kind, "message[1].quavero.eml")));
+						}
 					}
 				}
 				finally
 				{
-					listener.Stop();
+					stop();
 				}
 			}
 		}
