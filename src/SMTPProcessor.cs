@@ -103,7 +103,7 @@ namespace VELDEMEX
 									Globals.WriteLog("##########################################################");
 									_quitRequested = true;
 								}
-								else if(!_dataPartStarted)
+								else if(!_dataPartStarted && !cmd.ToLower().StartsWith("quit"))
 								{
 									response = "250 OK";
 								}
@@ -116,7 +116,7 @@ namespace VELDEMEX
 								}
 
 							}
-							else if(cmd.ToLower() == "data")
+							else if(!_dataPartStarted && cmd.ToLower() == "data")
 							{
 								
 								_dataPartStarted = true;
@@ -147,7 +147,7 @@ namespace VELDEMEX
 								response = "";
 								
 							}
-							else if((_dataPartStarted) && (bHeader == false))
+							else if((_dataPartStarted) && (bHeader == false) && cmd != ".")
 							{
 								
 								strLine = cmd;
@@ -295,7 +295,7 @@ namespace VELDEMEX
 							}
 							else if(iLogon == 0 && cmd.ToLower().StartsWith("auth login"))
 							{
-								if(!this.RequireAuthorization)
+								if(this.RequireAuthorization)
 								{
 									response = "334 " + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes("Username:"));
 								}
@@ -309,20 +309,25 @@ namespace VELDEMEX
 								{
 									strUser = cmd;
 								}
-								response = "334 " + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes("Password:"));
 								if(iLogon == 1)
 								{
+									response = "334 " + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes("Password:"));
 									iLogon = iLogon + 1;
 								}
 								else
 								{
+									response = "235 Authentication successful";
 									iLogon = 0;
 								}	
 							}
 							else if(cmd.ToLower() == "rset")
 							{
 								response = "250";
-								
+								if(socket != null && socket.Connected)
+								{
+									socket.SendCommand(cmd);
+									response = socket.GetFullResponse();
+								}
 							}
 							else if(this.RequireAuthorization && cmd == "*")
 							{
@@ -374,15 +379,15 @@ namespace VELDEMEX
 									m.FromAddress = mailFrom;
 									m.FromDomain = mailFrom.Substring(mailFrom.IndexOf("@") + 1); 
 									iExpire = Globals.CheckExpired(m.MLKey, mailFrom);
+									string smtpbody = "";
 									if(bSocket == false)
 									{
 										socket = new SMTPSocket(m.SMTPServer, m.SMTPPort, m.SMTPSSL);
 										bSocket = true;
+										smtpbody = socket.GetFullResponse();
+										socket.SendCommand(strData);
+										smtpbody = socket.GetFullResponse();
 									}
-									string smtpbody = "";
-									smtpbody = socket.GetFullResponse();
-									socket.SendCommand(strData);
-									smtpbody = socket.GetFullResponse();
 									socket.SendCommand(cmd);
 									smtpbody = socket.GetFullResponse();
 									response = smtpbody;
@@ -417,6 +422,7 @@ namespace VELDEMEX
 					else
 					{
 						response = "250 Why are you passing me a Null?";
+						_quitRequested = true;
 					}
 					if(response != "")
 					{

@@ -189,12 +189,19 @@ namespace VELDEMEX.Tests
 				{
 					Assert.StartsWith("220 Welcome", client.Read());
 					Assert.StartsWith("250 ", client.Send("EHLO client"));
-					Assert.Equal("250 OK", client.Send("MAIL FROM:<" + BOB + ">"));
-					Assert.Equal("250 OK", client.Send("RCPT TO:<" + CAROL + ">"));
-					Assert.StartsWith("354", client.Send("DATA"));
-					foreach (string line in new[] { "From: <" + BOB + ">", "To: <" + CAROL + ">", "Subject: Hi", "", "Hello Carol,", "bye" })
-						client.Write(line);
-					Assert.Equal("250 queued", client.Send("."));
+					Assert.Equal("334 VXNlcm5hbWU6", client.Send("AUTH LOGIN"));
+					Assert.Equal("334 UGFzc3dvcmQ6", client.Send(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(BOB))));
+					Assert.StartsWith("235 ", client.Send(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("secret"))));
+					// Two messages in one session, the first with a body line that reads like a command.
+					foreach (string subject in new[] { "Hi", "Again" })
+					{
+						Assert.Equal("250 OK", client.Send("MAIL FROM:<" + BOB + ">"));
+						Assert.Equal("250 OK", client.Send("RCPT TO:<" + CAROL + ">"));
+						Assert.StartsWith("354", client.Send("DATA"));
+						foreach (string line in new[] { "From: <" + BOB + ">", "To: <" + CAROL + ">", "Subject: " + subject, "", "Hello Carol,", "data", "bye" })
+							client.Write(line);
+						Assert.Equal("250 queued", client.Send("."));
+					}
 					Assert.Equal("221 bye", client.Send("QUIT"));
 				}
 				// No valid key can be made, so the message goes out unsigned and frmKey says so.
@@ -203,7 +210,9 @@ namespace VELDEMEX.Tests
 				string received = server.Received.ToString();
 				Assert.Contains("MAIL FROM:<" + BOB + ">\nRCPT TO:<" + CAROL + ">\nDATA\n", received);
 				Assert.Contains("Subject: Hi\n", received);
-				Assert.Contains("Hello Carol,\nbye\n", received);
+				Assert.Contains("Hello Carol,\ndata\nbye\n", received);
+				Assert.Contains("bye\nMAIL FROM:<" + BOB + ">\nRCPT TO:<" + CAROL + ">\nDATA\n", received);
+				Assert.Contains("Subject: Again\n", received);
 				Assert.DoesNotContain("X-ML1", received);
 				Assert.Equal(1, Setup.Value(Setup.ACCOUNTS + BOB, "Sent"));
 			}
