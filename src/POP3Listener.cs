@@ -23,6 +23,10 @@ namespace VELDEMEX
 		/// Class used to handle the sockets
 		/// </summary>
 		private TcpListener _tcpListener;
+		/// <summary>
+		/// Set by Stop, which alone ends the accept loop
+		/// </summary>
+		private bool _stopped = false;
 
 		/// <summary>
 		///  Create the Listener objects with the Address and Port they want to except connections on
@@ -57,6 +61,7 @@ namespace VELDEMEX
 		/// </summary>
 		public void Stop()
 		{
+			_stopped = true;
 			_tcpListener.Stop();
 		}
 		/// <summary>
@@ -64,9 +69,9 @@ namespace VELDEMEX
 		/// </summary>
 		private void StartListen()
 		{
-			try
+			while ( true )
 			{
-				while ( true )
+				try
 				{
 					Socket client = _tcpListener.AcceptSocket();
 					if(client.Connected)
@@ -76,9 +81,12 @@ namespace VELDEMEX
 						pro.Start();
 					}
 				}
-			}
-			catch (SocketException)
-			{
+				catch (SocketException)
+				{
+					// A client that fails during accept ends only its own connection.
+					if (_stopped)
+						return;
+				}
 			}
 		}
 		/// <summary>

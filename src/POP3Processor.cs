@@ -84,7 +84,7 @@ namespace VELDEMEX
 				{
 					_inputFromServer = null;
 					_clientRequest = _inputFromClient.ReadLine();
-					if(Globals.Logging)
+					if(Globals.Logging && _clientRequest != null)
 					{
 						if(!_clientRequest.ToLower().StartsWith("pass "))
 							Globals.WriteLog("Client: " + _clientRequest);
@@ -268,7 +268,7 @@ namespace VELDEMEX
 												if (_inputFromServer.ToLower().IndexOf("to:") == 0)
 													_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("to:")+3).Trim();
 
-												if (_inputFromServer.IndexOf("<") > -1 && _inputFromServer.IndexOf("@") > 0)
+												if (_inputFromServer.IndexOf(">") > _inputFromServer.IndexOf("<") && _inputFromServer.IndexOf("<") > -1 && _inputFromServer.IndexOf("@") > 0)
 												{
 													_mailData.Recips = _mailData.Recips + _inputFromServer.ToLower().Substring(_inputFromServer.IndexOf("<")+1,_inputFromServer.IndexOf(">") - _inputFromServer.IndexOf("<")-1).Trim() + ",";
 												}
@@ -278,7 +278,7 @@ namespace VELDEMEX
                                             
 												}
 												
-												if (_inputFromServer.Substring(_inputFromServer.Length-1,1) == ",")
+												if (_inputFromServer.EndsWith(","))
 												{
 													_tBit = true;
 												}
@@ -294,7 +294,7 @@ namespace VELDEMEX
 												if (_inputFromServer.ToLower().IndexOf("cc:") == 0)
 													_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("cc:")+3).Trim();
 
-												if (_inputFromServer.IndexOf("<") > -1 && _inputFromServer.IndexOf("@") > 0)
+												if (_inputFromServer.IndexOf(">") > _inputFromServer.IndexOf("<") && _inputFromServer.IndexOf("<") > -1 && _inputFromServer.IndexOf("@") > 0)
 												{
 													_mailData.Recips = _mailData.Recips + _inputFromServer.ToLower().Substring(_inputFromServer.IndexOf("<")+1,_inputFromServer.IndexOf(">") - _inputFromServer.IndexOf("<")-1).Trim() + ",";
 												}
@@ -304,7 +304,7 @@ namespace VELDEMEX
                                             
 												}
 												
-												if (_inputFromServer.Substring(_inputFromServer.Length-1,1) == ",")
+												if (_inputFromServer.EndsWith(","))
 												{
 													_tBit = true;
 												}
@@ -326,13 +326,27 @@ namespace VELDEMEX
 												&& _inputFromServer.Length > 6)
 											{
 												_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("x-ml1:")+6);
-												_mailData.MLDatabaseKey = ASCIIEncoding.ASCII.GetString(Convert.FromBase64String(_inputFromServer.Trim()));
+												try
+												{
+													_mailData.MLDatabaseKey = ASCIIEncoding.ASCII.GetString(Convert.FromBase64String(_inputFromServer.Trim()));
+												}
+												catch (FormatException)
+												{
+													// A header that is not Base64 is passed over.
+												}
 											}
 											else if(_inputFromServer.ToLower().IndexOf("x-ml2:") == 0
 												&& _inputFromServer.Length > 6)
 											{
 												_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("x-ml2:")+6);
-												_mailData.MLSMTPDate = ASCIIEncoding.ASCII.GetString(Convert.FromBase64String(_inputFromServer.Trim()));
+												try
+												{
+													_mailData.MLSMTPDate = ASCIIEncoding.ASCII.GetString(Convert.FromBase64String(_inputFromServer.Trim()));
+												}
+												catch (FormatException)
+												{
+													// A header that is not Base64 is passed over.
+												}
 											}
 											else if (_inputFromServer.ToLower().IndexOf("x-ml3:") == 0
 												&& _inputFromServer.Length > 6)
@@ -374,6 +388,8 @@ namespace VELDEMEX
 											
 										if(!_serverResponse.StartsWith("+OK"))
 										{
+											if(_lineNumber >= _lineCollection.Length)
+												Array.Resize(ref _lineCollection, _lineCollection.Length * 2);
 											_lineCollection[_lineNumber] = _serverResponse;
 											_lineNumber++;
 										}
@@ -765,7 +781,7 @@ namespace VELDEMEX
 												sW.Close();
 												fS.Close();
 											}
-											else if (_mailData.BlacklistedAction == "Hold" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 365")))
+											else if (_mailData.BlacklistedAction == "Hold" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 362") || _result.StartsWith("+OK 365")))
 											{
 												FileStream fS = new FileStream(_mailData.MailFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
 												StreamWriter sW = new StreamWriter(fS);
@@ -775,17 +791,17 @@ namespace VELDEMEX
 												sW.Close();
 												fS.Close();
 											}
-											else if (!(_result.StartsWith("+OK 340") && _mailData.SpoofAction == "Delete") && !(_mailData.BlacklistedAction == "Delete" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 365"))))
+											else if (!(_result.StartsWith("+OK 340") && _mailData.SpoofAction == "Delete") && !(_mailData.BlacklistedAction == "Delete" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 362") || _result.StartsWith("+OK 365"))))
 											{
 												_outputToClient.WriteLine(_serverResponse);
 											}
 										}
 										else
 										{
-											if (_mailData.SpoofAction == "Attach")
+											if (_mailData.SpoofAction == "Attach" || _mailData.BlacklistedAction == "Attach")
 											{
-												if ((_result.StartsWith ("+OK 340")
-													|| (_mailData.BlacklistedAction == "Attach" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 365")))))
+												if (((_result.StartsWith ("+OK 340") && _mailData.SpoofAction == "Attach")
+													|| (_mailData.BlacklistedAction == "Attach" && (_result.StartsWith("+OK 360") || _result.StartsWith("+OK 362") || _result.StartsWith("+OK 365")))))
 												{
 													_outputToClient.WriteLine("\r\n");
 													_outputToClient.WriteLine("--"+_boundary);
@@ -805,13 +821,12 @@ namespace VELDEMEX
 								}
 								else if (_popSocket.Connected)
 								{
-									_popSocket.SendCommand(_clientRequest);
-									_outputToClient.WriteLine(_popSocket.RecvResponse());
+									_outputToClient.WriteLine(_serverResponse);
 									break;
 								}
 							}
 								
-							if(_result.StartsWith("+OK 330") || _result.StartsWith("+OK 340") || _result.StartsWith("+OK 360") || _result.StartsWith("+OK 365"))
+							if(_result.StartsWith("+OK 330") || _result.StartsWith("+OK 340") || _result.StartsWith("+OK 360") || _result.StartsWith("+OK 362") || _result.StartsWith("+OK 365"))
 							{
 								TrackCount(_result, _mailData.EmailAddress);
 							}
@@ -847,14 +862,21 @@ namespace VELDEMEX
 					}
 					else if(_clientRequest == null)
 					{
-						_popSocket.SendCommand(_clientRequest);
-						_outputToClient.WriteLine(_popSocket.RecvResponse());
+						// The client has closed the connection: the session ends, without a QUIT upstream.
+						_quitRequested = true;
 					}
 				}
 			}
 			catch(Exception x)
 			{
-				_outputToClient.WriteLine("-ERR " + x.Message);
+				try
+				{
+					_outputToClient.WriteLine("-ERR " + x.Message);
+				}
+				catch(IOException)
+				{
+					// The client has reset the connection, so there is no one to tell.
+				}
 				Globals.WriteLog("MLERROR: " + x.Message);
 			}
 			finally
@@ -902,7 +924,7 @@ namespace VELDEMEX
 
 					r2.SetValue("Spoofed", _count+1);
 				}
-                else if (response.StartsWith("+OK 360") || response.StartsWith("+OK 365"))
+                else if (response.StartsWith("+OK 360") || response.StartsWith("+OK 362") || response.StartsWith("+OK 365"))
 				{
                     if (r2.GetValue("Blacklisted") != null)
                         _count = Convert.ToInt32(r2.GetValue("Blacklisted"));

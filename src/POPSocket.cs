@@ -104,6 +104,7 @@ namespace VELDEMEX
 			stream.Close ();
 			reader.Close ();
 			writer.Close ();			
+			Connected = false;
 		}
 		/// <summary>
 		/// Reconnect to the last Host and port connected to
@@ -133,8 +134,7 @@ namespace VELDEMEX
 			srv = host;
 			pt = port;
 			
-			// The flag is only ever set to true here and in the constructor; Close does not clear
-			// it.
+			// The flag is set to true here and in the constructor; Close clears it.
 			Connected = true;
 		}
 		/// <summary>

@@ -195,7 +195,7 @@ namespace VELDEMEX
 										{
 											strLine = strLine.Substring(strLine.ToLower().IndexOf("to:") + 3).Trim();
 										}
-										if((strLine.IndexOf("<") > -1) && strLine.IndexOf("@") > 0)
+										if((strLine.IndexOf(">") > strLine.IndexOf("<")) && (strLine.IndexOf("<") > -1) && strLine.IndexOf("@") > 0)
 										{
 											m.Recips = m.Recips + strLine.ToLower().Substring(strLine.IndexOf("<") + 1, strLine.IndexOf(">") - strLine.IndexOf("<") - 1).Trim() + ",";
 										}
@@ -203,7 +203,7 @@ namespace VELDEMEX
 										{
 											m.Recips = m.Recips + strLine.ToLower().Trim() + ",";
 										}
-										if(strLine.Substring(strLine.Length - 1, 1) == ",")
+										if(strLine.EndsWith(","))
 										{
 											bMultiCC = true;
 										}
@@ -219,7 +219,7 @@ namespace VELDEMEX
 										{
 											strLine = strLine.Substring(strLine.ToLower().IndexOf("cc:") + 3).Trim();
 										}
-										if((strLine.IndexOf("<") > -1) && strLine.IndexOf("@") > 0)
+										if((strLine.IndexOf(">") > strLine.IndexOf("<")) && (strLine.IndexOf("<") > -1) && strLine.IndexOf("@") > 0)
 										{
 											m.Recips = m.Recips + strLine.ToLower().Substring(strLine.IndexOf("<") + 1, strLine.IndexOf(">") - strLine.IndexOf("<") - 1).Trim() + ",";
 										}
@@ -227,7 +227,7 @@ namespace VELDEMEX
 										{
 											m.Recips = m.Recips + strLine.ToLower().Trim() + ",";
 										}
-										if(strLine.Substring(strLine.Length - 1, 1) == ",")
+										if(strLine.EndsWith(","))
 										{
 											bMultiCC = true;
 										}

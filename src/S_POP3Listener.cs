@@ -62,11 +62,10 @@ namespace VELDEMEX
 				// message box below.
 				_tcpListener = new SecureTcpListener(_serverAddress, _port);
 				_tcpListener.Start();
+				// Set before the accept thread starts: the loop goes on while Started is true.
+				Started = true;
 				Thread tStart = new Thread(new ThreadStart(StartListen));
 				tStart.Start();
-				// Set after the accept thread starts, so for a moment the loop can run while
-				// Started is still false.
-				Started = true;
 			}
 			catch (Exception e)
 			{
@@ -81,9 +80,9 @@ namespace VELDEMEX
 		public void Stop()
 		{
 			// Stopping the listener makes the blocked accept throw a SocketException, which ends
-			// the accept loop on its own thread.
-			_tcpListener.Stop();
+			// the accept loop on its own thread once Started is false.
 			Started = false;
+			_tcpListener.Stop();
 
 			
 		}
@@ -92,9 +91,9 @@ namespace VELDEMEX
 		/// </summary>
 		private void StartListen()
 		{
-			try
+			while ( true )
 			{
-				while ( true )
+				try
 				{
 					// Blocks until a client arrives; this thread lives until the listener stops.
 					SecureSocket client = _tcpListener.AcceptSocket();
@@ -115,9 +114,12 @@ namespace VELDEMEX
 
 					}
 				}
-			}
-			catch (SocketException)
-			{
+				catch (SocketException)
+				{
+					// A client that fails during accept or setup ends only its own connection.
+					if (!Started)
+						return;
+				}
 			}
 		}
 	}

@@ -80,7 +80,7 @@ namespace VELDEMEX
 					
 					command=sr.ReadLine();
 
-					if(Globals.Logging)
+					if(Globals.Logging && command!=null)
 					{
 						if(command.ToLower().StartsWith("pass "))
 						{
@@ -293,7 +293,7 @@ namespace VELDEMEX
 												line=line.Substring(line.ToLower().IndexOf("to:")+3).Trim();
 											}
 
-											if(line.IndexOf("<") > -1 && line.IndexOf("@") > 0)
+											if(line.IndexOf(">") > line.IndexOf("<") && line.IndexOf("<") > -1 && line.IndexOf("@") > 0)
 											{
 												mlmail.Recips+=line.ToLower().Substring(line.IndexOf("<")+1, line.IndexOf(">")-line.IndexOf("<")-1).Trim()+",";
 											}
@@ -302,7 +302,7 @@ namespace VELDEMEX
 												mlmail.Recips+=line.ToLower().Trim()+",";
 											}
 
-											if(line.Substring(line.Length-1, 1)==",")
+											if(line.EndsWith(","))
 											{
 												isContinued=true;
 											}
@@ -321,7 +321,7 @@ namespace VELDEMEX
 												line=line.Substring(line.ToLower().IndexOf("cc:")+3).Trim();
 											}
 
-											if(line.IndexOf("<") > -1 && line.IndexOf("@") > 0)
+											if(line.IndexOf(">") > line.IndexOf("<") && line.IndexOf("<") > -1 && line.IndexOf("@") > 0)
 											{
 												mlmail.Recips+=line.ToLower().Substring(line.IndexOf("<")+1, line.IndexOf(">")-line.IndexOf("<")-1).Trim()+",";
 											}
@@ -330,7 +330,7 @@ namespace VELDEMEX
 												mlmail.Recips+=line.ToLower().Trim()+",";
 											}
 
-											if(line.Substring(line.Length-1, 1)==",")
+											if(line.EndsWith(","))
 											{
 												isContinued=true;
 											}
@@ -348,12 +348,26 @@ namespace VELDEMEX
 										else if(line.ToLower().IndexOf("x-ml1:")==0 && (line.Length > 6))
 										{							
 											line=line.Substring(line.ToLower().IndexOf("x-ml1:")+6);
-											mlmail.MLDatabaseKey=Encoding.ASCII.GetString(System.Convert.FromBase64String(line.Trim()));
+											try
+											{
+												mlmail.MLDatabaseKey=Encoding.ASCII.GetString(System.Convert.FromBase64String(line.Trim()));
+											}
+											catch(FormatException)
+											{
+												// A header that is not Base64 is passed over.
+											}
 										}
 										else if(line.ToLower().IndexOf("x-ml2:")==0 && (line.Length > 6))
 										{							
 											line=line.Substring(line.ToLower().IndexOf("x-ml2:")+6);
-											mlmail.MLSMTPDate=Encoding.ASCII.GetString(System.Convert.FromBase64String(line.Trim()));
+											try
+											{
+												mlmail.MLSMTPDate=Encoding.ASCII.GetString(System.Convert.FromBase64String(line.Trim()));
+											}
+											catch(FormatException)
+											{
+												// A header that is not Base64 is passed over.
+											}
 										}
 										else if(line.ToLower().IndexOf("x-ml3:")==0 && (line.Length > 6))
 										{							
@@ -820,7 +834,7 @@ namespace VELDEMEX
 												sw2.Close();
 												fs.Close();	
 											}
-											else if((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Hold")
+											else if((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 362") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Hold")
 											{
 
 												FileStream fs=new FileStream(mlmail.MailFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
@@ -831,7 +845,7 @@ namespace VELDEMEX
 												sw2.Close();
 												fs.Close();
 											}
-											else if(!(strResponse.StartsWith("+OK 340") && mlmail.SpoofAction=="Delete") && !((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Delete"))
+											else if(!(strResponse.StartsWith("+OK 340") && mlmail.SpoofAction=="Delete") && !((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 362") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Delete"))
 											{	
 												sw.WriteLine(response);
 											}
@@ -844,7 +858,7 @@ namespace VELDEMEX
 												sw.WriteLine("--"+boundary);
 												sw.WriteLine(response);
 											}
-											else if((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Attach" && mlmail.SpoofAction=="Attach")
+											else if((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 362") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Attach")
 											{
 												sw.WriteLine("\r\n");
 												sw.WriteLine("--"+boundary);
@@ -861,8 +875,7 @@ namespace VELDEMEX
 								{
 									if(MSPOP.Connected)
 									{
-										MSPOP.SendCommand(command);								
-										sw.WriteLine(MSPOP.RecvResponse());
+										sw.WriteLine(response);
 										break;
 									}
 								}
@@ -872,6 +885,7 @@ namespace VELDEMEX
 							if(strResponse.StartsWith("+OK 330") || 
 								strResponse.StartsWith("+OK 340") || 
 								strResponse.StartsWith("+OK 360") || 
+								strResponse.StartsWith("+OK 362") || 
 								strResponse.StartsWith("+OK 365"))
 							{
 								TrackCount(strResponse, mlmail.EmailAddress);
@@ -907,14 +921,21 @@ namespace VELDEMEX
 					}
 					else if(command==null)
 					{
-						MSPOP.SendCommand(command);
-						sw.WriteLine(MSPOP.RecvResponse());
+						// The client has closed the connection: the session ends, without a QUIT upstream.
+						_quitRequested=true;
 					}							
 				}
 			}
 			catch(Exception ex)
 			{
-				sw.WriteLine("-ERR "+ex.Message);	
+				try
+				{
+					sw.WriteLine("-ERR "+ex.Message);	
+				}
+				catch(IOException)
+				{
+					// The client has reset the connection, so there is no one to tell.
+				}
 			}
 			finally
 			{
@@ -972,7 +993,7 @@ namespace VELDEMEX
 					}					
 					global.SetValue("Spoofed", curVal+1);
 				}
-				else if(response.StartsWith("+OK 360") || response.StartsWith("+OK 365"))
+				else if(response.StartsWith("+OK 360") || response.StartsWith("+OK 362") || response.StartsWith("+OK 365"))
 				{
 					if(global.GetValue("Blacklisted")!=null)
 					{

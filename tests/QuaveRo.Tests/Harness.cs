@@ -316,6 +316,8 @@ namespace VELDEMEX.Tests
 			send("+OK upstream POP3 ready");
 			while ((line = reader.ReadLine()) != null)
 			{
+				lock (Received)
+					Received.Append(line + "\n");
 				string[] cmd = line.Split(' ');
 				if (cmd[0].ToUpper() == "RETR")
 				{
@@ -416,6 +418,16 @@ namespace VELDEMEX.Tests
 			while ((line = Read()) != null && line != ".")
 				text.Append(line + "\n");
 			return text.ToString();
+		}
+
+		/// <summary>
+		/// Goes away without QUIT, closing the connection or resetting it.
+		/// </summary>
+		public void Drop(bool reset)
+		{
+			if (reset)
+				tcp.Client.LingerState = new LingerOption(true, 0);
+			tcp.Close();
 		}
 
 		/// <summary>

@@ -84,6 +84,7 @@ namespace VELDEMEX.Tests
 				server.Mailbox.Add(Message(ALICE, "Lunch", signed.ML1, signed.ML2));
 				server.Mailbox.Add(Message(ALICE, "Invoice"));
 				server.Mailbox.Add(Message(CAROL, "Offer"));
+				server.Mailbox.Add(Message("erin@example.test", "Odd headers", "To:   ", "Cc: Dan <dan@example.test", "X-ML1: not*base64"));
 				Action stop = Listen(server.Port, ssl);
 				try
 				{
@@ -110,6 +111,10 @@ namespace VELDEMEX.Tests
 						string blacklisted = client.ReadToDot();
 						Assert.Contains("Subject: Blacklisted Message Stopped by QuaveRo", blacklisted);
 						Assert.Contains("Hello Bob,", File.ReadAllText(Path.Combine(dir, "blacklisted", "message[1].quavero.eml")));
+
+						// Headers it can't read leave a message from an unknown sender as it is.
+						client.Write("RETR 4");
+						Assert.Contains("Hello Bob,", client.ReadToDot());
 
 						Assert.Equal("+OK bye", client.Send("QUIT"));
 					}
@@ -180,6 +185,39 @@ namespace VELDEMEX.Tests
 			}
 		}
 
+		[Theory]
+		[InlineData(0)]
+		[InlineData(1)]
+		public void AClientThatGoesAwayEndsOnlyItsOwnSession(int ssl)
+		{
+			Setup.Installed();
+			using (Upstream server = new Upstream(false, ssl == 1))
+			{
+				Setup.Account(BOB, server.Port, 0, ssl);
+				Action stop = Listen(server.Port, ssl);
+				try
+				{
+					foreach (bool reset in new[] { false, true })
+					{
+						Client gone = new Client(server.Port);
+						gone.Read();
+						gone.Send("USER " + BOB);
+						gone.Send("PASS secret");
+						gone.Drop(reset);
+						System.Threading.Thread.Sleep(1000);
+					}
+					lock (server.Received)
+						Assert.DoesNotContain("secret\n\n", server.Received.ToString());
+					using (Client client = new Client(server.Port))
+						Assert.StartsWith("+OK Welcome", client.Read());
+				}
+				finally
+				{
+					stop();
+				}
+			}
+		}
+
 		static void SendMail(SMTPListener listener, int port, Upstream server)
 		{
 			listener.Start();
@@ -198,7 +236,7 @@ namespace VELDEMEX.Tests
 						Assert.Equal("250 OK", client.Send("MAIL FROM:<" + BOB + ">"));
 						Assert.Equal("250 OK", client.Send("RCPT TO:<" + CAROL + ">"));
 						Assert.StartsWith("354", client.Send("DATA"));
-						foreach (string line in new[] { "From: <" + BOB + ">", "To: <" + CAROL + ">", "Subject: " + subject, "", "Hello Carol,", "data", "bye" })
+						foreach (string line in new[] { "From: <" + BOB + ">", "To: <" + CAROL + ">", "Cc: Dan <dan@example.test", "Subject: " + subject, "", "Hello Carol,", "data", "bye" })
 							client.Write(line);
 						Assert.Equal("250 queued", client.Send("."));
 					}
