@@ -133,7 +133,7 @@ namespace VELDEMEX
 
 		public static bool IsLocalIP(string IPAddress)
 		{
-			if(IPAddress.StartsWith("10.") || IPAddress.StartsWith("172.16.") || IPAddress.StartsWith("192.168.") || IPAddress.StartsWith("169.254.") ||
+			if(IPAddress.StartsWith("10.") || Regex.IsMatch(IPAddress, @"^172\.(1[6-9]|2\d|3[01])\.") || IPAddress.StartsWith("192.168.") || IPAddress.StartsWith("169.254.") ||
 				IPAddress.StartsWith("127.") || IPAddress.StartsWith("255."))
 					return true;
 			else

@@ -213,6 +213,7 @@ namespace VELDEMEX
             // The Global key and its InstallDir value must exist, or this throws before the
             // account is looked up.
             mail.InstallDir = rkSub.GetValue("InstallDir").ToString();
+            rkSub.Close();
             rkSub = rk.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\" + mail.EmailAddress);
             if (rkSub != null)
             {
@@ -308,11 +309,11 @@ namespace VELDEMEX
                 {
                     FileStream fs = new FileStream(strListFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                     StreamReader sr = new StreamReader(fs);
-                    // Each line is "entry<TAB>action" or "entry action". Empty lines and lines
-                    // starting with "#" are skipped.
+                    // Each line is "entry<TAB>action" or "entry action". Empty lines, lines
+                    // starting with "#" and lines with neither separator are skipped.
                     while ((strLine = sr.ReadLine()) != null && !boolStop)
                     {
-                        if (strLine != "" && (strLine.Substring(0, 1) != "#"))
+                        if (strLine != "" && (strLine.Substring(0, 1) != "#") && (strLine.IndexOf("\t") > 0 || strLine.IndexOf(" ") > 0))
                         {
                             //Tabs rule
                             if (strLine.IndexOf("\t") > 0)
@@ -323,9 +324,6 @@ namespace VELDEMEX
                             else
                             //Spaces rule
                             {
-                                // A line with neither a tab nor a space makes Substring throw. The
-                                // catch then ends the scan and returns whatever action was already
-                                // found.
                                 strListAddress = strLine.Substring(0, strLine.IndexOf(" ")).ToLower().Trim();
                                 strListedWord = strLine.Substring(strLine.IndexOf(" ") + 1).ToLower().Trim();
                             }

@@ -103,7 +103,9 @@ namespace VELDEMEX
         /// 
         public TcpClient Connect(int i)
         {
-            GetArchivusIPFromRegistry();
+            // Only the first call reads the registry: the fallbacks below dial what it set.
+            if (ArchivusFoundIn == "")
+                GetArchivusIPFromRegistry();
             IPAddress ipAddress = null;
             // If both addresses are empty, no connection is attempted and an unconnected client is
             // returned.
@@ -144,7 +146,7 @@ namespace VELDEMEX
                             Microsoft.Win32.RegistryKey oRegKey = Microsoft.Win32.Registry.LocalMachine;
                             // The key is opened writable under HKLM. If the account's key does not
                             // exist, nothing is cached and no key is created.
-                            Microsoft.Win32.RegistryKey oSubRegKey = oRegKey.OpenSubKey(REG_ACCOUNTS + this.Address, true);
+                            Microsoft.Win32.RegistryKey oSubRegKey = oRegKey.OpenSubKey(REG_ACCOUNTS + this.Address.Trim(), true);
                             if (oSubRegKey != null)
                             {
                                 string strEncryptedArchivusIP1 = Globals.Encrypt(ipAddress.ToString(), PASSPHRASE, SALT, HASH_ALGORITHM, PASSWORD_ITERATIONS, INITVECTOR, KEY_SIZE);
@@ -155,6 +157,9 @@ namespace VELDEMEX
                     }
                     catch
                     {
+                        // A failure after the connection, in writing the cache, leaves it connected.
+                        if (Connected)
+                            return MLArchivus;
                         // The failed address is cleared so later checks treat it as unavailable.
                         // Only a failure on the first address is logged.
                         if (i == 0)

@@ -52,7 +52,7 @@ namespace VELDEMEX
 				int b = 1;
 				foreach(string str in strVal)
 				{
-					if(str != null && str != "" && mlmail.RecipsSorted.IndexOf(str) < 0)
+					if(str != null && str != "" && Array.IndexOf(mlmail.RecipsSorted.Split(','), str) < 0)
 					{
 						if(b < recips.Length)
 							mlmail.RecipsSorted = mlmail.RecipsSorted + str + ",";
@@ -237,7 +237,7 @@ namespace VELDEMEX
 				int b = 1;
 				foreach(string str in strVal)
 				{
-					if(str != null && str != "" && mlmail.RecipsSorted.IndexOf(str) < 0)
+					if(str != null && str != "" && Array.IndexOf(mlmail.RecipsSorted.Split(','), str) < 0)
 					{
 						if(b < recips.Length)
 							mlmail.RecipsSorted = mlmail.RecipsSorted + str + ",";

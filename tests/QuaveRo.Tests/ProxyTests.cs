@@ -26,14 +26,14 @@ namespace VELDEMEX.Tests
 		/// <summary>
 		/// Signs a message from Alice as SMTPProcessor does once the key check lets it.
 		/// </summary>
-		static MLMail Signed(string subject)
+		static MLMail Signed(string subject, string recips = BOB + ",")
 		{
 			MLMail m = new MLMail();
 			m.EmailAddress = ALICE;
 			Assert.True(m.SetUserVariables(m));
 			m.FromAddress = ALICE;
 			m.FromDomain = "example.test";
-			m.Recips = BOB + ",";
+			m.Recips = recips;
 			m.RecipCount = 1;
 			m.Subject = " " + subject;
 			m.SMTPDate = "Mon, 14 Dec 2026 10:00:00 +0000";
@@ -50,6 +50,20 @@ namespace VELDEMEX.Tests
 			MLMail m = Signed("Lunch");
 			Assert.StartsWith("X-ML1: ", m.ML1);
 			Assert.Equal("X-ML2: " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(m.SMTPDate)), m.ML2);
+		}
+
+		[Fact]
+		public void EachRecipientGoesToTheCentralServiceInSortedOrder()
+		{
+			Setup.Installed();
+			Setup.Account(ALICE, 0, 0);
+			string recips = BOB + ",abob@example.test,";
+			Assert.Equal("abob@example.test," + BOB, Signed("Lunch", recips).RecipsSorted);
+			MLMail incoming = new MLMail();
+			incoming.FromAddress = ALICE;
+			incoming.Recips = recips;
+			new QuaveRo(incoming).ProcessIncomingMail();
+			Assert.Equal("abob@example.test," + BOB, incoming.RecipsSorted);
 		}
 
 		/// <summary>
