@@ -1889,7 +1889,7 @@ namespace VELDEMEX
 					{
 						if (Target2.GetValue("POP3Port") != null)
 						{
-							if (csvPlainPOP3Port.IndexOf(Target2.GetValue("POP3Port").ToString() + ",") < 0)
+							if (("," + csvPlainPOP3Port + csvSSLPOP3Port).IndexOf("," + Target2.GetValue("POP3Port").ToString() + ",") < 0)
 							{
 								if (Target2.GetValue("POP3SSL") != null && Target2.GetValue("POP3SSL").ToString() == "1") 
 								{
@@ -1903,7 +1903,7 @@ namespace VELDEMEX
 						}
 						if (Target2.GetValue("SMTPPort") != null)
 						{
-							if (csvPlainSMTPPort.IndexOf(Target2.GetValue("SMTPPort").ToString() + ",") < 0)
+							if (("," + csvPlainSMTPPort + csvSSLSMTPPort).IndexOf("," + Target2.GetValue("SMTPPort").ToString() + ",") < 0)
 							{
 								if (Target2.GetValue("SMTPSSL") != null && Target2.GetValue("SMTPSSL").ToString() == "1") 
 								{
@@ -2289,6 +2289,7 @@ namespace VELDEMEX
 					Target = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\" + email, true);
 					strKey = Target.GetValue("MLKey").ToString().Replace("+","_");
 					strEmail = Target.GetValue("Email").ToString();
+					Target.Close();
 					Target = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts", true);
 					Target.DeleteSubKeyTree(email);
 					Target.Close();
@@ -2522,7 +2523,7 @@ namespace VELDEMEX
 				lblValidate.Text = "Please enter the POP3 Server for " + txtEmail.Text;
 				txtPOP3.Focus();
 			}
-			else if (txtPOP3Port.Text == "")
+			else if (!Globals.IsNumeric(txtPOP3Port.Text.Trim()))
 			{
 				isvalid = false;
 				lblValidate.Text = "Please enter a valid port for the POP3 Server " + txtPOP3.Text;
@@ -2534,7 +2535,7 @@ namespace VELDEMEX
 				lblValidate.Text = "Please enter the SMTP Server for " + txtEmail.Text;
 				txtSMTP.Focus();
 			}
-			else if (txtSMTPPort.Text == "")
+			else if (!Globals.IsNumeric(txtSMTPPort.Text.Trim()))
 			{
 				isvalid = false;
 				lblValidate.Text = "Please enter a valid port for the SMTP Server " + txtSMTP.Text;
@@ -2642,7 +2643,7 @@ namespace VELDEMEX
 					StreamReader r = new StreamReader(fs);
 					while (( strLine = r.ReadLine()) != null)
 					{
-						if (strLine != "" && strLine.Substring(0,1) != "#")
+						if (strLine != "" && strLine.Substring(0,1) != "#" && (strLine.IndexOf("\t") > 0 || strLine.IndexOf(" ") > 0))
 						{
 							if (strLine.IndexOf("\t") > 0) 
 							{
@@ -3189,12 +3190,14 @@ namespace VELDEMEX
 			{
 				MessageBox.Show("Enter a valid extension type for fraudulent messages.", "Invalid Ext Type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				this.txtExtSpoofed.Focus();
+				GlobalSettings.Close();
 				return;
 			}
 			if (!this.txtExtBlacklist.Text.StartsWith(".")) 
 			{
 				MessageBox.Show("Enter a valid extension type for blacklisted messages.", "Invalid Ext Type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				this.txtExtBlacklist.Focus();
+				GlobalSettings.Close();
 				return;
 			}
 			GlobalSettings.SetValue("VerTag", this.txtSbjVerified.Text.Trim());
@@ -3278,6 +3281,7 @@ namespace VELDEMEX
 					lvStats.Items.Add(new ListViewItem(new string[] {"Sent", Globals.CommaFormat(sent).ToString()},2));
 				}
 			}
+			Targets.Close();
 		}
 
 		private void btnBrowseSpoofSound_Click(object sender, System.EventArgs e)

@@ -351,6 +351,7 @@ namespace VELDEMEX
 					}
 				}
 			}
+			reader.Close();
 			sk1.Close();
 			rk.Close();
 
@@ -412,7 +413,7 @@ namespace VELDEMEX
 			Stream strResponse;
 			HttpWebRequest httpWebRequest;
 			HttpWebResponse httpWebResponse;
-			FileStream strLocal;
+			FileStream strLocal = null;
 			byte[] buffer = new byte[1024];
 			int bytesRead = 0;
 
@@ -422,7 +423,7 @@ namespace VELDEMEX
 				httpWebRequest = (HttpWebRequest)WebRequest.Create(sURL);
 				httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 				strResponse = httpWebRequest.GetResponse().GetResponseStream();
-				pProgress.Maximum = Convert.ToInt32(httpWebResponse.ContentLength);
+				pProgress.Maximum = Math.Max(0, Convert.ToInt32(httpWebResponse.ContentLength));
 				pProgress.Visible = true;
 				do
 				{
@@ -445,6 +446,10 @@ namespace VELDEMEX
 			}
 			catch(Exception ex)
 			{
+				if(strLocal != null)
+				{
+					strLocal.Close();
+				}
 				MessageBox.Show("There was a problem downloading QuaveRo." + "\r\n" + "You can submit this to the bug report on the main tab." + "\r\n" + ex.Message, "Error Downloading", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return false;
 			}

@@ -61,6 +61,8 @@ namespace VELDEMEX.Tests
 			int[] ports = { Setup.FreePort(), Setup.FreePort(), Setup.FreePort(), Setup.FreePort() };
 			Setup.Account(BOB, ports[0], ports[1]);
 			Setup.Account("dan@example.test", ports[2], ports[3], 1);
+			// Two accounts on the same SSL ports share one listener each.
+			Setup.Account("erin@example.test", ports[2], ports[3], 1);
 			Setup.Global("Msg2", "1");
 			using (ControlCenter cc = new ControlCenter())
 			{
@@ -321,6 +323,14 @@ namespace VELDEMEX.Tests
 				{
 					cc.Get<TextBox>("txtYourName").Text = "New User";
 					cc.Get<TextBox>("txtEmail").Text = "new@example.test";
+					cc.Get<TextBox>("txtPOP3Port").Text = "pop";
+					cc.Get<TextBox>("txtSMTPPort").Text = "25";
+					cc.Get<TextBox>("txtPassword").Text = "secret";
+				});
+				cc.Call("btnApplyAccount_Click");
+				Assert.StartsWith("Please enter a valid port for the POP3 Server", cc.Get<Label>("lblValidate").Text);
+				cc.Do(() =>
+				{
 					cc.Get<TextBox>("txtPOP3Port").Text = "110";
 					cc.Get<TextBox>("txtSMTPPort").Text = "25";
 					cc.Get<TextBox>("txtPassword").Text = "secret";
