@@ -54,7 +54,7 @@ namespace VELDEMEX
 			int iExpire = -1;
 			bool bHeader = false;
 			bool bDate = false;
-			bool bRow = false;
+			bool bTo = false;
 			bool bCC = false;
 			bool bSubject = false;
 			bool bReceived = false;
@@ -62,7 +62,7 @@ namespace VELDEMEX
 			bool bSocket = false;
 			bool bMulti = false;
 			string backUp = "";
-			string strData = "";
+			string strHelo = "";
 			
 			SMTPSocket socket = null;
 
@@ -129,9 +129,9 @@ namespace VELDEMEX
 								bHeader = true;
 								if(iExpire < 0)
 								{
-									QuaveRo mlevel = new QuaveRo(m);
-									backUp = mlevel.ProcessOutgoingMail();
-									mlevel.Close();
+									QuaveRo quaveRo = new QuaveRo(m);
+									backUp = quaveRo.ProcessOutgoingMail();
+									quaveRo.Close();
 									if(Globals.Logging)
 									{
 										Globals.WriteLog("Outgoing Archivus Says: " + backUp);
@@ -189,7 +189,7 @@ namespace VELDEMEX
 								}
 								else
 								{
-									if((bRow == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("to:") == 0) || (bMultiCC == true)))
+									if((bTo == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("to:") == 0) || (bMultiCC == true)))
 									{
 										if(strLine.ToLower().IndexOf("to:") == 0)
 										{
@@ -210,7 +210,7 @@ namespace VELDEMEX
 										else
 										{
 											bMultiCC = false;
-											bRow = true;
+											bTo = true;
 										}
 									}
 									else if((bCC == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("cc:") == 0) || (bMultiCC == true)))
@@ -263,7 +263,7 @@ namespace VELDEMEX
 								_dataPartStarted = false;
 								bHeader = false;
 								bDate = false;
-								bRow = false;
+								bTo = false;
 								bCC = false;
 								bSubject = false;
 								bReceived = false;
@@ -291,7 +291,7 @@ namespace VELDEMEX
 								
 								response = "250 " + Environment.MachineName + " Hello [" + Dns.Resolve(System.Environment.MachineName).AddressList[0].ToString() + "]";
 								m.ClearPOPVariables();
-								strData = cmd;
+								strHelo = cmd;
 							}
 							else if(iLogon == 0 && cmd.ToLower().StartsWith("auth login"))
 							{
@@ -379,18 +379,16 @@ namespace VELDEMEX
 									m.FromAddress = mailFrom;
 									m.FromDomain = mailFrom.Substring(mailFrom.IndexOf("@") + 1); 
 									iExpire = Globals.CheckExpired(m.MLKey, mailFrom);
-									string smtpbody = "";
 									if(bSocket == false)
 									{
 										socket = new SMTPSocket(m.SMTPServer, m.SMTPPort, m.SMTPSSL);
 										bSocket = true;
-										smtpbody = socket.GetFullResponse();
-										socket.SendCommand(strData);
-										smtpbody = socket.GetFullResponse();
+										socket.GetFullResponse();
+										socket.SendCommand(strHelo);
+										socket.GetFullResponse();
 									}
 									socket.SendCommand(cmd);
-									smtpbody = socket.GetFullResponse();
-									response = smtpbody;
+									response = socket.GetFullResponse();
 									
 								}
 								else
