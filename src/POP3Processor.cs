@@ -63,7 +63,7 @@ namespace VELDEMEX
 			bool _subjectSent = false;
 			bool _received = false; 
 			bool _dateSent = false;
-			bool _tBit = false;
+			bool _continued = false;
 
 			string[] _lineCollection = null;
 			int _lineNumber = 0;
@@ -263,7 +263,7 @@ namespace VELDEMEX
 										else
 										{
 											if (!_toSent && _inputFromServer.Length > 3
-												&& (_inputFromServer.ToLower().IndexOf("to:") == 0 || _tBit))
+												&& (_inputFromServer.ToLower().IndexOf("to:") == 0 || _continued))
 											{
 												if (_inputFromServer.ToLower().IndexOf("to:") == 0)
 													_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("to:")+3).Trim();
@@ -280,16 +280,16 @@ namespace VELDEMEX
 												
 												if (_inputFromServer.EndsWith(","))
 												{
-													_tBit = true;
+													_continued = true;
 												}
 												else
 												{
-													_tBit = false;
+													_continued = false;
 													_toSent = true;
 												}
 											}
 											else if (!_ccSent && _inputFromServer.Length > 3
-												&& (_inputFromServer.ToLower().IndexOf("cc:") == 0 || _tBit))
+												&& (_inputFromServer.ToLower().IndexOf("cc:") == 0 || _continued))
 											{
 												if (_inputFromServer.ToLower().IndexOf("cc:") == 0)
 													_inputFromServer = _inputFromServer.Substring(_inputFromServer.ToLower().IndexOf("cc:")+3).Trim();
@@ -306,7 +306,7 @@ namespace VELDEMEX
 												
 												if (_inputFromServer.EndsWith(","))
 												{
-													_tBit = true;
+													_continued = true;
 												}
 												else
 												{
@@ -474,17 +474,17 @@ namespace VELDEMEX
 										{
 											_outputToClient.WriteLine("+OK");
 									
-											foreach (string _destroyLine in _lineCollection)
+											foreach (string _messageLine in _lineCollection)
 											{
-												if(_destroyLine != null && _destroyLine != "")
+												if(_messageLine != null && _messageLine != "")
 												{
-													if (_tag != "" && _destroyLine.ToLower().StartsWith("subject:"))
+													if (_tag != "" && _messageLine.ToLower().StartsWith("subject:"))
 													{
-														_outputToClient.WriteLine("Subject: " + _tag + " " + _destroyLine.Substring(_destroyLine.ToLower().IndexOf(":") + 1));
+														_outputToClient.WriteLine("Subject: " + _tag + " " + _messageLine.Substring(_messageLine.ToLower().IndexOf(":") + 1));
 													}
 													else
 													{
-														_outputToClient.WriteLine(_destroyLine);
+														_outputToClient.WriteLine(_messageLine);
 													}
 												}
 												else
@@ -548,11 +548,11 @@ namespace VELDEMEX
 													_outputToClient.WriteLine("Content-Disposition: attachment;");
 													_outputToClient.WriteLine("\tfilename=\"SpoofedMessage" + _scannedExt + "\"\r\n");
 											
-													foreach (string _destroyLine in _lineCollection)
+													foreach (string _messageLine in _lineCollection)
 													{
-														if(_destroyLine != null && _destroyLine != "")
+														if(_messageLine != null && _messageLine != "")
 														{
-															_outputToClient.WriteLine(_destroyLine);
+															_outputToClient.WriteLine(_messageLine);
 														}
 														else
 															break;
@@ -624,13 +624,13 @@ namespace VELDEMEX
 
 													if (_result.StartsWith("+OK 360:") || _result.StartsWith("+OK 365:"))
 													{
-														string[] _aol = _result.Substring(_result.IndexOf(":")+1).Split('|');
+														string[] _blacklists = _result.Substring(_result.IndexOf(":")+1).Split('|');
 												
 														_outputToClient.WriteLine("The following organizations have blacklisted the sender of this message:\r\n");
 
-														foreach(string _blackline in _aol)
+														foreach(string _blackline in _blacklists)
 														{
-															_outputToClient.WriteLine(_blackline.ToString());
+															_outputToClient.WriteLine(_blackline);
 														}
 
 														_outputToClient.WriteLine("\r\n");
@@ -668,11 +668,11 @@ namespace VELDEMEX
 													_outputToClient.WriteLine("Content-Disposition: attachment;");
 													_outputToClient.WriteLine("\tfilename=\"BlacklistedMessage" + _scannedExt + "\"\r\n");
 											
-													foreach (string _destroyLine in _lineCollection)
+													foreach (string _messageLine in _lineCollection)
 													{
-														if(_destroyLine != null && _destroyLine != "")
+														if(_messageLine != null && _messageLine != "")
 														{
-															_outputToClient.WriteLine(_destroyLine);
+															_outputToClient.WriteLine(_messageLine);
 														}
 														else
 															break;
@@ -689,13 +689,13 @@ namespace VELDEMEX
 													_outputToClient.WriteLine("\r\n");
 													if (_result.StartsWith("+OK 360:") || _result.StartsWith("+OK 365:"))
 													{
-														string[] _aol = _result.Substring(_result.IndexOf(":")+1).Split('|');
+														string[] _blacklists = _result.Substring(_result.IndexOf(":")+1).Split('|');
 												
 														_outputToClient.WriteLine("The following organizations have blacklisted the sender of this message:\r\n");
 
-														foreach(string _blackline in _aol)
+														foreach(string _blackline in _blacklists)
 														{
-															_outputToClient.WriteLine(_blackline.ToString());
+															_outputToClient.WriteLine(_blackline);
 														}
 
 														_outputToClient.WriteLine("\r\n");
@@ -739,13 +739,13 @@ namespace VELDEMEX
 													_outputToClient.WriteLine("\r\n");
 													if (_result.StartsWith("+OK 360:") || _result.StartsWith("+OK 365:"))
 													{
-														string[] _aol = _result.Substring(_result.IndexOf(":")+1).Split('|');
+														string[] _blacklists = _result.Substring(_result.IndexOf(":")+1).Split('|');
 												
 														_outputToClient.WriteLine("The following organizations have blacklisted the sender of this message:\r\n");
 
-														foreach(string _blackline in _aol)
+														foreach(string _blackline in _blacklists)
 														{
-															_outputToClient.WriteLine(_blackline.ToString());
+															_outputToClient.WriteLine(_blackline);
 														}
 
 														_outputToClient.WriteLine("\r\n");
@@ -843,7 +843,7 @@ namespace VELDEMEX
 							_dateSent = false;
 							_tag = "";
 							_scannedExt = ".eml";
-							_tBit = false;
+							_continued = false;
 							_mailData.ClearPOPVariables();
                   
 							_lineNumber = 0;

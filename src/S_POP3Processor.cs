@@ -42,24 +42,24 @@ namespace VELDEMEX
 			RegistryKey global=key.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Global");
 			MLMail mlmail=new MLMail();
 
-			string sndVoid="";
+			string sound="";
 			if(global.GetValue("SpoofSound")!=null)
 			{
-				sndVoid=global.GetValue("SpoofSound").ToString();
+				sound=global.GetValue("SpoofSound").ToString();
 			}
 
 			global.Close();
 			key.Close();
 
-			string	command=string.Empty, value=string.Empty, response="", boundary="";
+			string	command=string.Empty, tag=string.Empty, response="", boundary="";
 			bool isSpoof=false;
-			S_POPSocket MSPOP=null;
+			S_POPSocket popSocket=null;
 
 			SecureNetworkStream ssock=new SecureNetworkStream(_socket); 
 			StreamReader sr=new StreamReader(ssock);
 			StreamWriter sw=new StreamWriter(ssock);
 			string line=null;
-			bool headerMode=false;
+			bool headersSent=false;
 			bool foundTo=false, foundCC=false, foundSub=false, foundDate=false, foundFrom=false, foundReceived=false, isContinued=false;
 			string[] headers=null;
 			int x=0;
@@ -100,14 +100,14 @@ namespace VELDEMEX
 
 							if(mlmail.SetUserVariables(mlmail))
 							{									
-								MSPOP=new S_POPSocket(mlmail.POP3Server, mlmail.POP3Port);
+								popSocket=new S_POPSocket(mlmail.POP3Server, mlmail.POP3Port);
 							
-								response=MSPOP.RecvResponse();
+								response=popSocket.RecvResponse();
 
 								if(response!=null && response.StartsWith("+OK"))
 								{	
-									MSPOP.SendCommand("USER "+mlmail.UserName);
-									response=MSPOP.RecvResponse();
+									popSocket.SendCommand("USER "+mlmail.UserName);
+									response=popSocket.RecvResponse();
 								}
 
 								sw.WriteLine(response);
@@ -133,14 +133,14 @@ namespace VELDEMEX
 						}
 						else if(command.ToLower().StartsWith("pass "))
 						{
-							MSPOP.SendCommand(command);
-							response=MSPOP.RecvResponse();
+							popSocket.SendCommand(command);
+							response=popSocket.RecvResponse();
 
 							sw.WriteLine(response);
 						}
 						else if(command.ToLower()=="capa" || command.ToLower()=="list" || command.ToLower()=="uidl")
 						{
-							if(MSPOP==null)
+							if(popSocket==null)
 							{
 								sw.WriteLine("+OK capabilitiy list follows");
 								sw.WriteLine("TOP");
@@ -151,11 +151,11 @@ namespace VELDEMEX
 							}
 							else
 							{
-								MSPOP.SendCommand(command);
+								popSocket.SendCommand(command);
 
 								while(response!=".")
 								{
-									response=MSPOP.RecvResponse();
+									response=popSocket.RecvResponse();
 
 									if(!response.StartsWith("-ERR"))
 									{
@@ -174,20 +174,20 @@ namespace VELDEMEX
 						}
 						else if(command.ToLower().StartsWith("retr"))
 						{					
-							MSPOP.SendCommand(command);
+							popSocket.SendCommand(command);
 							headers=new string[1024];
 							mlmail.Header="";
 
 							while(response!=".")
 							{
-								response=MSPOP.RecvResponse();
+								response=popSocket.RecvResponse();
 
 								if(!response.StartsWith("-ERR"))
 								{
 									
 									line=response;
 
-									if(line!="" && !headerMode)
+									if(line!="" && !headersSent)
 									{
 										if(Globals.AutoSubmit)
 										{
@@ -420,9 +420,9 @@ namespace VELDEMEX
 											x++;
 										}
 									}
-									else if(line=="" && !headerMode)
+									else if(line=="" && !headersSent)
 									{	
-										headerMode=true;
+										headersSent=true;
 										
 										strResponse=mlmail.IsListed(mlmail.FromAddress, mlmail.OriginationIP);
 
@@ -453,7 +453,7 @@ namespace VELDEMEX
 										{
 											if(global.GetValue("VerTag")!=null)
 											{
-												value=global.GetValue("VerTag").ToString();
+												tag=global.GetValue("VerTag").ToString();
 											}
 											
 										}
@@ -462,14 +462,14 @@ namespace VELDEMEX
 											
 											if(global.GetValue("SpoofTag")!=null)
 											{
-												value=global.GetValue("SpoofTag").ToString();
+												tag=global.GetValue("SpoofTag").ToString();
 											}
 										}
 										else if((strResponse.StartsWith("+OK 360") || strResponse.StartsWith("+OK 362") || strResponse.StartsWith("+OK 365")) && mlmail.BlacklistedAction=="Tag")
 										{											
 											if(global.GetValue("BlkTag")!=null)
 											{
-												value=global.GetValue("BlkTag").ToString();
+												tag=global.GetValue("BlkTag").ToString();
 											}
 										}
 										else if(strResponse.StartsWith("+OK 340") && mlmail.SpoofAction=="Attach")
@@ -512,9 +512,9 @@ namespace VELDEMEX
 											{
 												if(header!=null && header!="")
 												{
-													if(value!="" && header.ToLower().StartsWith("subject:"))
+													if(tag!="" && header.ToLower().StartsWith("subject:"))
 													{
-														sw.WriteLine("Subject: "+value+" "+header.Substring(header.ToLower().IndexOf(":")+1));
+														sw.WriteLine("Subject: "+tag+" "+header.Substring(header.ToLower().IndexOf(":")+1));
 													}
 													else
 													{
@@ -673,7 +673,7 @@ namespace VELDEMEX
 					
 													foreach(string blk in blks)
 													{
-														sw.WriteLine(blk.ToString());
+														sw.WriteLine(blk);
 													}
 
 													sw.WriteLine("\r\n");
@@ -741,7 +741,7 @@ namespace VELDEMEX
 
 													foreach(string blk in blks)
 													{
-														sw.WriteLine(blk.ToString());
+														sw.WriteLine(blk);
 													}
 
 													sw.WriteLine("\r\n");
@@ -797,7 +797,7 @@ namespace VELDEMEX
 
 													foreach(string blk in blks)
 													{
-														sw.WriteLine(blk.ToString());
+														sw.WriteLine(blk);
 													}
 
 													sw.WriteLine("\r\n");
@@ -873,7 +873,7 @@ namespace VELDEMEX
 								}
 								else
 								{
-									if(MSPOP.Connected)
+									if(popSocket.Connected)
 									{
 										sw.WriteLine(response);
 										break;
@@ -894,7 +894,7 @@ namespace VELDEMEX
 							strResponse="";
 							response="";
 							headers=null;
-							headerMode=false;
+							headersSent=false;
 							foundTo=false;
 							foundCC=false;
 							foundSub=false;
@@ -902,21 +902,21 @@ namespace VELDEMEX
 							foundFrom=false;
 							foundReceived=false;
 							mlmail.ClearPOPVariables();
-							value="";
+							tag="";
 							spoofExt=".eml";
 							isContinued=false;
 							x=0;							
 						}
-						else if(command.ToLower().StartsWith("quit") && MSPOP.Connected)
+						else if(command.ToLower().StartsWith("quit") && popSocket.Connected)
 						{
-							MSPOP.SendCommand(command);
-							sw.WriteLine(MSPOP.RecvResponse());
+							popSocket.SendCommand(command);
+							sw.WriteLine(popSocket.RecvResponse());
 							_quitRequested=true;
 						}						
-						else if(!command.ToLower().StartsWith("retr") && MSPOP.Connected)
+						else if(!command.ToLower().StartsWith("retr") && popSocket.Connected)
 						{
-							MSPOP.SendCommand(command);
-							sw.WriteLine(MSPOP.RecvResponse());
+							popSocket.SendCommand(command);
+							sw.WriteLine(popSocket.RecvResponse());
 						}
 					}
 					else if(command==null)
@@ -945,20 +945,20 @@ namespace VELDEMEX
 
 				_socket.Close();
 				
-				if(MSPOP!=null)
+				if(popSocket!=null)
 				{
-					if(MSPOP.Connected)
+					if(popSocket.Connected)
 					{
-						MSPOP.Close();	
+						popSocket.Close();	
 					}
 				}
 				
 				mlmail.Close();
 				mlmail=null;
 
-				if(isSpoof && sndVoid!="")
+				if(isSpoof && sound!="")
 				{
-					Globals.PlaySound(sndVoid, IntPtr.Zero, Globals.SoundFlags.SND_ASYNC);
+					Globals.PlaySound(sound, IntPtr.Zero, Globals.SoundFlags.SND_ASYNC);
 				}
 
 				GC.Collect(0);
@@ -972,37 +972,37 @@ namespace VELDEMEX
 		private void TrackCount(string response, string email)
 		{
 			RegistryKey key=Registry.LocalMachine;
-			RegistryKey global=key.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\"+email, true);
+			RegistryKey account=key.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\"+email, true);
 			int curVal=0;
 
-			if(global!=null) //Make sure that this is not an 'All Accounts' Passcode
+			if(account!=null) //Make sure that this is not an 'All Accounts' Passcode
 			{
 				if(response.StartsWith("+OK 330"))
 				{
-					if(global.GetValue("Verified")!=null)
+					if(account.GetValue("Verified")!=null)
 					{
-						curVal=Convert.ToInt32(global.GetValue("Verified"));
+						curVal=Convert.ToInt32(account.GetValue("Verified"));
 					}					
-					global.SetValue("Verified", curVal+1);
+					account.SetValue("Verified", curVal+1);
 				}
 				else if(response.StartsWith("+OK 340"))
 				{
-					if(global.GetValue("Spoofed")!=null)
+					if(account.GetValue("Spoofed")!=null)
 					{
-						curVal=Convert.ToInt32(global.GetValue("Spoofed"));
+						curVal=Convert.ToInt32(account.GetValue("Spoofed"));
 					}					
-					global.SetValue("Spoofed", curVal+1);
+					account.SetValue("Spoofed", curVal+1);
 				}
 				else if(response.StartsWith("+OK 360") || response.StartsWith("+OK 362") || response.StartsWith("+OK 365"))
 				{
-					if(global.GetValue("Blacklisted")!=null)
+					if(account.GetValue("Blacklisted")!=null)
 					{
-						curVal=Convert.ToInt32(global.GetValue("Blacklisted"));
+						curVal=Convert.ToInt32(account.GetValue("Blacklisted"));
 					}					
-					global.SetValue("Blacklisted", curVal+1);
+					account.SetValue("Blacklisted", curVal+1);
 				}
 				
-				global.Close();
+				account.Close();
 			}			
 			key.Close();
 		}
