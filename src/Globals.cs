@@ -15,15 +15,15 @@ namespace VELDEMEX
 	public class Globals
 	{
 		public enum ASCII:byte{	
-			NULL=(byte)0,SOH=(byte)1,STX=(byte)2,ETX=(byte)3,EOT=(byte)4,ENQ=(byte)5,ACK=(byte)6,
-			BELL=(byte)7,BS=(byte)8,HT=(byte)9,LF=(byte)10,VT=(byte)11,FF=(byte)12,
-			CR=(byte)13,SO=(byte)14,SI=(byte)15,DC1=(byte)17,
-			DC2=(byte)18,DC3=(byte)19,DC4=(byte)20,NAK=(byte)21,SYN=(byte)22,
-			ETB=(byte)23,CAN=(byte)24,EM=(byte)25,SUB=(byte)26,ESC=(byte)27,
-			FS=(byte)28,GS=(byte)29,RS=(byte)30,
-			US=(byte)31,SP=(byte)32,DEL=(byte)127,O=(byte)79,K=(byte)75,
-			T=(byte)84,H=(byte)72,A=(byte)65,N=(byte)78,Y=(byte)89,
-			U=(byte)85,BANG=(byte)33,EOF=(byte)26, SEMICOLON=(byte)59
+			NULL=0,SOH=1,STX=2,ETX=3,EOT=4,ENQ=5,ACK=6,
+			BELL=7,BS=8,HT=9,LF=10,VT=11,FF=12,
+			CR=13,SO=14,SI=15,DC1=17,
+			DC2=18,DC3=19,DC4=20,NAK=21,SYN=22,
+			ETB=23,CAN=24,EM=25,SUB=26,ESC=27,
+			FS=28,GS=29,RS=30,
+			US=31,SP=32,DEL=127,O=79,K=75,
+			T=84,H=72,A=65,N=78,Y=89,
+			U=85,BANG=33,EOF=26, SEMICOLON=59
 		}
 
 		[Flags]
@@ -465,7 +465,7 @@ namespace VELDEMEX
 		public static string ReverseIPAddress(string IPAddress)
 		{
 			string strReturnValue = "";
-			string[] strIP = IPAddress.Split(Convert.ToChar("."));
+			string[] strIP = IPAddress.Split('.');
 			foreach(string segment in strIP)
 				strReturnValue = segment + "." + strReturnValue;
 

@@ -36,7 +36,7 @@ namespace VELDEMEX
 			if(mlmail.OriginationIP.Length > 1 && mlmail.OriginationIP.Substring(mlmail.OriginationIP.Length - 1, 1) == ",")
 				mlmail.OriginationIP = mlmail.OriginationIP.Substring(0, mlmail.OriginationIP.Length - 1);
 
-			string[] recips = mlmail.Recips.Split(Convert.ToChar(","));
+			string[] recips = mlmail.Recips.Split(',');
 			if(recips.Length > 1)
 			{
 				string[] strVal = new string[recips.Length];
@@ -221,7 +221,7 @@ namespace VELDEMEX
 			if(mlmail.OriginationIP.Length > 1 && mlmail.OriginationIP.Substring(mlmail.OriginationIP.Length - 1, 1) == ",")
 				mlmail.OriginationIP = mlmail.OriginationIP.Substring(0, mlmail.OriginationIP.Length - 1);
 
-			string[] recips = mlmail.Recips.Split(Convert.ToChar(","));
+			string[] recips = mlmail.Recips.Split(',');
 			if(recips.Length > 1)
 			{
 				string[] strVal = new string[recips.Length];

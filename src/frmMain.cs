@@ -1883,7 +1883,7 @@ namespace VELDEMEX
 				string[] subkeys = Target.GetSubKeyNames();
 				foreach(string keyname in subkeys ) 
 				{
-					lvUsers.Items.Add(keyname.ToString()).Tag = keyname.ToString();
+					lvUsers.Items.Add(keyname).Tag = keyname;
 					Target2 = Parent.OpenSubKey(@"SOFTWARE\QuaveRo\Control Center\Accounts\" + keyname);
 					if (Target2 != null) 
 					{
@@ -1944,8 +1944,8 @@ namespace VELDEMEX
 				if (csvPlainPOP3Port != "") 
 				{
 					csvPlainPOP3Port = csvPlainPOP3Port.Substring(0,csvPlainPOP3Port.Length - 1);
-					this.POPPorts = new string[csvPlainPOP3Port.Split(",".ToCharArray()).Length];
-					foreach(string s in csvPlainPOP3Port.Split(",".ToCharArray())) 
+					this.POPPorts = new string[csvPlainPOP3Port.Split(',').Length];
+					foreach(string s in csvPlainPOP3Port.Split(',')) 
 					{
 						this.POPPorts[i] = s;
 						i = i + 1;
@@ -1956,8 +1956,8 @@ namespace VELDEMEX
 				if (csvSSLPOP3Port != "") 
 				{
 					csvSSLPOP3Port = csvSSLPOP3Port.Substring(0,csvSSLPOP3Port.Length - 1);
-					this.S_POPPorts = new string[csvSSLPOP3Port.Split(",".ToCharArray()).Length];
-					foreach(string s in csvSSLPOP3Port.Split(",".ToCharArray())) 
+					this.S_POPPorts = new string[csvSSLPOP3Port.Split(',').Length];
+					foreach(string s in csvSSLPOP3Port.Split(',')) 
 					{
 						this.S_POPPorts[i] = s;
 						i = i + 1;
@@ -1968,8 +1968,8 @@ namespace VELDEMEX
 				if (csvPlainSMTPPort != "") 
 				{
 					csvPlainSMTPPort = csvPlainSMTPPort.Substring(0,csvPlainSMTPPort.Length - 1);
-					this.SMTPPorts = new string[csvPlainSMTPPort.Split(",".ToCharArray()).Length];
-					foreach(string s in csvPlainSMTPPort.Split(",".ToCharArray())) 
+					this.SMTPPorts = new string[csvPlainSMTPPort.Split(',').Length];
+					foreach(string s in csvPlainSMTPPort.Split(',')) 
 					{
 						this.SMTPPorts[i] = s;
 						i = i + 1;
@@ -1980,8 +1980,8 @@ namespace VELDEMEX
 				if (csvSSLSMTPPort != "") 
 				{
 					csvSSLSMTPPort = csvSSLSMTPPort.Substring(0,csvSSLSMTPPort.Length - 1);
-					this.S_SMTPPorts = new string[csvSSLSMTPPort.Split(",".ToCharArray()).Length];
-					foreach(string s in csvSSLSMTPPort.Split(",".ToCharArray())) 
+					this.S_SMTPPorts = new string[csvSSLSMTPPort.Split(',').Length];
+					foreach(string s in csvSSLSMTPPort.Split(',')) 
 					{
 						this.S_SMTPPorts[i] = s;
 						i = i + 1;
@@ -2688,7 +2688,7 @@ namespace VELDEMEX
 				s.WriteLine("#List File Created " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + "\r");
 				foreach(ListViewItem li in lvList.Items)
 				{
-					s.WriteLine(li.SubItems[0].Text.ToString() + "\t" + li.SubItems[1].Text.ToString() + "\r");
+					s.WriteLine(li.SubItems[0].Text + "\t" + li.SubItems[1].Text + "\r");
 				}
 				s.Close();
 				fs.Close();
@@ -2725,21 +2725,21 @@ namespace VELDEMEX
 			Target.SetValue("SMTPPort", txtSMTPPort.Text.Trim());
 			if (chkSMTPSSL.Checked) 
 			{
-				Target.SetValue("SMTPSSL", Convert.ToInt32("1"));
+				Target.SetValue("SMTPSSL", 1);
 			}
 			else
 			{
-				Target.SetValue("SMTPSSL", Convert.ToInt32("0"));
+				Target.SetValue("SMTPSSL", 0);
 			}
 			Target.SetValue("POP3", txtPOP3.Text.Trim());
 			Target.SetValue("POP3Port", txtPOP3Port.Text.Trim());
 			if (chkPOP3SSL.Checked) 
 			{
-				Target.SetValue("POP3SSL", Convert.ToInt32("1"));
+				Target.SetValue("POP3SSL", 1);
 			}
 			else
 			{
-				Target.SetValue("POP3SSL", Convert.ToInt32("0"));
+				Target.SetValue("POP3SSL", 0);
 			}
 			Target.SetValue("UserName", txtUsername.Text.Trim());
 			Target.SetValue("Password", Globals.EncryptPassword(txtPassword.Text.Trim()));
@@ -2796,10 +2796,10 @@ namespace VELDEMEX
 				if (pStatus == 0)
 				{
 					ListViewItem lvi;
-					lvi = new ListViewItem(m.FromAddr.ToString());
+					lvi = new ListViewItem(m.FromAddr);
 					lvi.Tag = smsg[i].Name;
-					lvi.SubItems.Add(m.Date.ToString());
-					lvi.SubItems.Add(m.Subject.ToString());
+					lvi.SubItems.Add(m.Date);
+					lvi.SubItems.Add(m.Subject);
 					lvBlacklisted.Items.Add(lvi);
 				}
 				m._Clear();
@@ -2824,10 +2824,10 @@ namespace VELDEMEX
 				if (pStatus == 0)
 				{
 					ListViewItem lvi;
-					lvi = new ListViewItem(m.FromAddr.ToString());
+					lvi = new ListViewItem(m.FromAddr);
 					lvi.Tag = smsg[i].Name;
-					lvi.SubItems.Add(m.Date.ToString());
-					lvi.SubItems.Add(m.Subject.ToString());
+					lvi.SubItems.Add(m.Date);
+					lvi.SubItems.Add(m.Subject);
 					lvMessages.Items.Add(lvi);
 				}
 				m._Clear();
@@ -3275,10 +3275,10 @@ namespace VELDEMEX
 				if (spoofed > 0 || sent > 0 || verified > 0 || blacklisted > 0) 
 				{
 					lvStats.Items.Clear();
-					lvStats.Items.Add(new ListViewItem(new string[] {"Blacklisted", Globals.CommaFormat(blacklisted).ToString()},5));
-					lvStats.Items.Add(new ListViewItem(new string[] {"Fraudulent", Globals.CommaFormat(spoofed).ToString()},4));
-					lvStats.Items.Add(new ListViewItem(new string[] {"Authenticated", Globals.CommaFormat(verified).ToString()},3));
-					lvStats.Items.Add(new ListViewItem(new string[] {"Sent", Globals.CommaFormat(sent).ToString()},2));
+					lvStats.Items.Add(new ListViewItem(new string[] {"Blacklisted", Globals.CommaFormat(blacklisted)},5));
+					lvStats.Items.Add(new ListViewItem(new string[] {"Fraudulent", Globals.CommaFormat(spoofed)},4));
+					lvStats.Items.Add(new ListViewItem(new string[] {"Authenticated", Globals.CommaFormat(verified)},3));
+					lvStats.Items.Add(new ListViewItem(new string[] {"Sent", Globals.CommaFormat(sent)},2));
 				}
 			}
 			Targets.Close();
@@ -3357,7 +3357,6 @@ namespace VELDEMEX
 
 		private void lvLogs_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			int index = lvLogs.SelectedItems.Count;
 		}
 
 		private void button1_Click(object sender, System.EventArgs e)
