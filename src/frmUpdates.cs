@@ -259,17 +259,9 @@ namespace VELDEMEX
 				mid = Convert.ToInt32(strVer[1]);
 				if(strVer.Length > 2)
 				{
-					if(Globals.IsAlpha(strVer[2]))
-					{
-						string strSpec = strVer[2].ToString();
-					}
-					else
+					if(!Globals.IsAlpha(strVer[2]))
 					{
 						small = Convert.ToInt32(strVer[2]);
-						if(strVer.Length == 4)
-						{
-							string strSpec = strVer[3].ToString();
-						}
 					}
 				}
 			}
@@ -329,14 +321,6 @@ namespace VELDEMEX
 							if(reader.HasValue && reader.Value != "")
 							{
 								FileName = reader.Value;
-							}
-							break;
-						}
-						case "ReleaseDate":
-						{
-							if(reader.HasValue && reader.Value != "")
-							{
-								string tmpDate = reader.Value;
 							}
 							break;
 						}
@@ -410,25 +394,25 @@ namespace VELDEMEX
 
 		private bool DownloadFile(string sURL, ProgressBar pProgress, string Filename)
 		{
-			Stream strResponse;
+			Stream responseStream;
 			HttpWebRequest httpWebRequest;
 			HttpWebResponse httpWebResponse;
-			FileStream strLocal = null;
+			FileStream localFile = null;
 			byte[] buffer = new byte[1024];
 			int bytesRead = 0;
 
 			try
 			{
-				strLocal = new FileStream(Filename, FileMode.Create, FileAccess.ReadWrite);
+				localFile = new FileStream(Filename, FileMode.Create, FileAccess.ReadWrite);
 				httpWebRequest = (HttpWebRequest)WebRequest.Create(sURL);
 				httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-				strResponse = httpWebRequest.GetResponse().GetResponseStream();
+				responseStream = httpWebRequest.GetResponse().GetResponseStream();
 				pProgress.Maximum = Math.Max(0, Convert.ToInt32(httpWebResponse.ContentLength));
 				pProgress.Visible = true;
 				do
 				{
-					bytesRead = strResponse.Read(buffer, 0, 1000);
-					strLocal.Write(buffer, 0, bytesRead);
+					bytesRead = responseStream.Read(buffer, 0, 1000);
+					localFile.Write(buffer, 0, bytesRead);
 					if((pProgress.Value + bytesRead) <= pProgress.Maximum)
 					{
 						pProgress.Value += bytesRead;
@@ -440,15 +424,15 @@ namespace VELDEMEX
 					Application.DoEvents();
 				}while(bytesRead != 0);
 				pProgress.Value = pProgress.Maximum;
-				strResponse.Close();
-				strLocal.Close();
+				responseStream.Close();
+				localFile.Close();
 				return true;
 			}
 			catch(Exception ex)
 			{
-				if(strLocal != null)
+				if(localFile != null)
 				{
-					strLocal.Close();
+					localFile.Close();
 				}
 				MessageBox.Show("There was a problem downloading QuaveRo." + "\r\n" + "You can submit this to the bug report on the main tab." + "\r\n" + ex.Message, "Error Downloading", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return false;
@@ -466,11 +450,11 @@ namespace VELDEMEX
 			RegistryKey sk1 = rk.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global", true);
 			if(this.chkUpdates.Checked)
 			{
-				sk1.SetValue("Updates", Convert.ToInt32("1"));
+				sk1.SetValue("Updates", 1);
 			}
 			else
 			{
-				sk1.SetValue("Updates", Convert.ToInt32("0"));
+				sk1.SetValue("Updates", 0);
 			}
 			sk1.Close();
 			rk.Close();
