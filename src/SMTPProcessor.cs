@@ -58,7 +58,7 @@ namespace VELDEMEX
 			bool bCC = false;
 			bool bSubject = false;
 			bool bReceived = false;
-			bool bMultiCC = false;
+			bool bMultiAddress = false;
 			bool bSocket = false;
 			bool bMulti = false;
 			string backUp = "";
@@ -189,7 +189,7 @@ namespace VELDEMEX
 								}
 								else
 								{
-									if((bTo == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("to:") == 0) || (bMultiCC == true)))
+									if((bTo == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("to:") == 0) || (bMultiAddress == true)))
 									{
 										if(strLine.ToLower().IndexOf("to:") == 0)
 										{
@@ -205,15 +205,15 @@ namespace VELDEMEX
 										}
 										if(strLine.EndsWith(","))
 										{
-											bMultiCC = true;
+											bMultiAddress = true;
 										}
 										else
 										{
-											bMultiCC = false;
+											bMultiAddress = false;
 											bTo = true;
 										}
 									}
-									else if((bCC == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("cc:") == 0) || (bMultiCC == true)))
+									else if((bCC == false) && (strLine.Length > 3) && ((strLine.ToLower().IndexOf("cc:") == 0) || (bMultiAddress == true)))
 									{
 										if(strLine.ToLower().IndexOf("cc:") == 0)
 										{
@@ -229,11 +229,11 @@ namespace VELDEMEX
 										}
 										if(strLine.EndsWith(","))
 										{
-											bMultiCC = true;
+											bMultiAddress = true;
 										}
 										else
 										{
-											bMultiCC = false;
+											bMultiAddress = false;
 											bCC = true;
 										}
 									}
@@ -268,7 +268,7 @@ namespace VELDEMEX
 								bSubject = false;
 								bReceived = false;
 								bMulti = false;
-								bMultiCC = false;
+								bMultiAddress = false;
 								backUp = "";
 								socket.SendCommand(".");
 								response = socket.GetFullResponse();

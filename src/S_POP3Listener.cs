@@ -10,7 +10,7 @@ using Org.Mentalis.Security.Ssl;
 namespace VELDEMEX
 {
 	/// <summary>
-	/// POPSever listener dispatches POP3Processor objects on each connection.
+	/// SSL POP3 listener dispatches S_POP3Processor objects on each connection.
 	/// </summary>
 	public class S_POP3Listener
 	{
@@ -104,8 +104,8 @@ namespace VELDEMEX
 					
 						// Each connection gets its own thread, so one slow client does not hold up
 						// accepting the next.
-						S_POP3Processor smtpProcessor = new S_POP3Processor(client);
-						Thread pro = new Thread(new ThreadStart(smtpProcessor.Process));
+						S_POP3Processor popProcessor = new S_POP3Processor(client);
+						Thread pro = new Thread(new ThreadStart(popProcessor.Process));
 						pro.Start();
 						// Forces a collection of the youngest generation and waits for finalizers
 						// after every accepted connection.
