@@ -257,12 +257,9 @@ namespace VELDEMEX
 				string[] strVer = CurrVer.Split('.', ' ');
 				big = Convert.ToInt32(strVer[0]);
 				mid = Convert.ToInt32(strVer[1]);
-				if(strVer.Length > 2)
+				if(strVer.Length > 2 && !Globals.IsAlpha(strVer[2]))
 				{
-					if(!Globals.IsAlpha(strVer[2]))
-					{
-						small = Convert.ToInt32(strVer[2]);
-					}
+					small = Convert.ToInt32(strVer[2]);
 				}
 			}
 			else
