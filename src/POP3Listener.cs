@@ -57,7 +57,8 @@ namespace VELDEMEX
 			}
 		}
 		/// <summary>
-		/// Stops listening; the blocked accept throws a SocketException and its thread ends.
+		/// Stops listening; the blocked accept throws a SocketException (the next accept an
+		/// InvalidOperationException) and its thread ends.
 		/// </summary>
 		public void Stop()
 		{
@@ -84,6 +85,12 @@ namespace VELDEMEX
 				catch (SocketException)
 				{
 					// A client that fails during accept ends only its own connection.
+					if (_stopped)
+						return;
+				}
+				catch (InvalidOperationException)
+				{
+					// Stop came while this thread was not in the accept.
 					if (_stopped)
 						return;
 				}

@@ -79,8 +79,9 @@ namespace VELDEMEX
 		/// </summary>
 		public void Stop()
 		{
-			// Stopping the listener makes the blocked accept throw a SocketException, which ends
-			// the accept loop on its own thread once Started is false.
+			// Stopping the listener makes the blocked accept throw a SocketException (or the next
+			// accept an InvalidOperationException), which ends the accept loop on its own thread
+			// once Started is false.
 			Started = false;
 			_tcpListener.Stop();
 
@@ -117,6 +118,12 @@ namespace VELDEMEX
 				catch (SocketException)
 				{
 					// A client that fails during accept or setup ends only its own connection.
+					if (!Started)
+						return;
+				}
+				catch (InvalidOperationException)
+				{
+					// Stop came while this thread was not in the accept.
 					if (!Started)
 						return;
 				}
