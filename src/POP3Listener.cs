@@ -82,15 +82,10 @@ namespace VELDEMEX
 						pro.Start();
 					}
 				}
-				catch (SocketException)
+				catch (Exception e) when (e is SocketException || e is InvalidOperationException)
 				{
-					// A client that fails during accept ends only its own connection.
-					if (_stopped)
-						return;
-				}
-				catch (InvalidOperationException)
-				{
-					// Stop came while this thread was not in the accept.
+					// A client that fails during accept ends only its own connection. A Stop that came
+					// while this thread was not in the accept makes the next accept throw instead.
 					if (_stopped)
 						return;
 				}

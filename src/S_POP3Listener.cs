@@ -115,15 +115,10 @@ namespace VELDEMEX
 
 					}
 				}
-				catch (SocketException)
+				catch (Exception e) when (e is SocketException || e is InvalidOperationException)
 				{
-					// A client that fails during accept or setup ends only its own connection.
-					if (!Started)
-						return;
-				}
-				catch (InvalidOperationException)
-				{
-					// Stop came while this thread was not in the accept.
+					// A client that fails during accept or setup ends only its own connection. A Stop
+					// that came while this thread was not in the accept makes the next accept throw instead.
 					if (!Started)
 						return;
 				}
